@@ -1,0 +1,25 @@
+using System.Text.RegularExpressions;
+
+namespace Syncfusion.EJ2.SpellChecker
+{
+    internal class Entry
+    {
+        ~Entry()
+        {
+            Remove = null;
+            Match = null;
+            Add = null;
+            ContinuousClass = null;
+        }
+
+#region Internal Properties
+        internal Regex Remove { get; set; }
+
+        internal Regex Match { get; set; }
+
+        internal string Add { get; set; }
+
+        internal string[] ContinuousClass { get; set; }
+#endregion
+    }
+}

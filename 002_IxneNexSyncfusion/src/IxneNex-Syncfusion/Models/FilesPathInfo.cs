@@ -1,0 +1,7 @@
+namespace ValreDor.Models;
+    
+
+public class FilesPathInfo
+{
+    public string text;
+}    

@@ -1,0 +1,7 @@
+namespace ValreDor.Models;
+
+
+public class SaveParam
+{
+    public string Content { get; set; }
+}
