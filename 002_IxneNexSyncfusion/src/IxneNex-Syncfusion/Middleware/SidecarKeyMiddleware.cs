@@ -50,9 +50,9 @@ public sealed class SidecarKeyMiddleware
         context.Response.ContentType = "application/json; charset=utf-8";
         await System.Text.Json.JsonSerializer.SerializeAsync(context.Response.Body,
             new ErrorResponse(
-                Code: "UNAUTHORIZED",
-                Message: "Missing or invalid X-Sidecar-Key header.",
-                CorrelationId: correlationId));
+                error: "UNAUTHORIZED",
+                message: "Missing or invalid X-Sidecar-Key header.",
+                correlationId: correlationId));
     }
 
     /// <summary>
