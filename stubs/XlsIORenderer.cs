@@ -1,16 +1,14 @@
 // Stand-in for Syncfusion's XlsIORenderer. A renderer is not rebuilt: this plain stand-in lays
 // out each sheet's print area (else its used range) as the cells' display text on PDF pages of
 // the sheet's paper size and orientation, all columns fitted to the page width, and writes them
-// with PdfPig. It has the standard PDF fonts (Helvetica, Times, Courier); for any other font it
-// raises IApplication.SubstituteFont and draws with the font stream it is handed, else with a
-// standard font (which writes only printable ASCII: other characters become '?').
+// with SkiaSharp, which embeds the fonts it draws with. Helvetica, Times and Courier are drawn in
+// the installed sans-serif, serif and monospace fonts; for any other font it raises
+// IApplication.SubstituteFont and draws with the font stream it is handed, else with the installed
+// font of the alternate name (or the system's default font).
 using OfficeOpenXml;
+using SkiaSharp;
 using Syncfusion.Pdf;
 using Syncfusion.XlsIO;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
-using AddedFont = UglyToad.PdfPig.Writer.PdfDocumentBuilder.AddedFont;
 
 namespace Syncfusion.XlsIORenderer;
 
@@ -31,7 +29,13 @@ public class XlsIORenderer
     // Points in one unit of column width (the width of a '0' in the default font).
     private const double PointsPerCharacter = 5.7;
 
-    private static readonly string[] StandardFamilies = { "Helvetica", "Times", "Courier" };
+    // The standard PDF fonts, and the generic families they are drawn in.
+    private static readonly Dictionary<string, string> StandardFamilies = new()
+    {
+        ["Helvetica"] = "sans-serif",
+        ["Times"] = "serif",
+        ["Courier"] = "monospace",
+    };
 
     // Portrait page sizes in points.
     private static readonly Dictionary<ePaperSize, (double Width, double Height)> PaperSizes = new()
@@ -53,8 +57,11 @@ public class XlsIORenderer
 
     public PdfDocument ConvertToPDF(IWorkbook workbook, XlsIORendererSettings settings)
     {
-        var builder = new PdfDocumentBuilder();
-        var fonts = new Fonts(builder, ((Workbook)workbook).Application);
+        using var output = new MemoryStream();
+        using var document = SKDocument.CreatePdf(output);
+        using var paint = new SKPaint { IsAntialias = true };
+        var fonts = new Fonts(((Workbook)workbook).Application);
+        int pages = 0;
         foreach (Worksheet worksheet in workbook.Worksheets)
         {
             ExcelWorksheet sheet = worksheet.Sheet;
@@ -77,81 +84,96 @@ public class XlsIORenderer
                 .Select(column => sheet.Column(column).Width * PointsPerCharacter).ToArray();
             double scale = Math.Min(1, (width - 2 * Margin) / columnWidths.Sum());
 
-            PdfPageBuilder? page = null;
+            // Skia's page coordinates run down from the top left corner.
+            SKCanvas? page = null;
             double top = 0;
             for (int row = area.Start.Row; row <= area.End.Row; row++)
             {
                 double rowHeight = sheet.Row(row).Height * scale;
-                if (page == null || top - rowHeight < Margin)
+                if (page == null || top + rowHeight > height - Margin)
                 {
-                    page = builder.AddPage(width, height);
-                    top = height - Margin;
+                    if (page != null)
+                    {
+                        document.EndPage();
+                    }
+
+                    page = document.BeginPage((float)width, (float)height);
+                    pages++;
+                    top = Margin;
                 }
 
-                top -= rowHeight;
+                top += rowHeight;
                 double left = Margin;
                 for (int i = 0; i < columnWidths.Length; i++)
                 {
                     ExcelRange cell = sheet.Cells[row, area.Start.Column + i];
                     if (cell.Text.Length > 0)
                     {
-                        var (font, standard) = fonts.Get(cell.Style.Font.Name, cell.Style.Font.Bold);
-                        string text = standard ? new string(cell.Text.Select(c => c is >= ' ' and <= '~' ? c : '?').ToArray()) : cell.Text;
-                        page.AddText(text, cell.Style.Font.Size * scale, new PdfPoint(left + 2 * scale, top + rowHeight / 4), font);
+                        using var font = new SKFont(fonts.Get(cell.Style.Font.Name, cell.Style.Font.Bold), (float)(cell.Style.Font.Size * scale));
+                        page.DrawText(cell.Text, (float)(left + 2 * scale), (float)(top - rowHeight / 4), SKTextAlign.Left, font, paint);
                     }
 
                     left += columnWidths[i] * scale;
                 }
             }
+
+            if (page != null)
+            {
+                document.EndPage();
+            }
         }
 
-        return new PdfDocument(builder.Build());
+        // Skia writes nothing for a document without pages, so one with nothing to print gets a blank page.
+        if (pages == 0)
+        {
+            var (width, height) = PaperSizes[ePaperSize.Letter];
+            document.BeginPage((float)width, (float)height);
+            document.EndPage();
+        }
+
+        document.Close();
+        return new PdfDocument(output.ToArray());
     }
 
-    // The fonts added to the document, and the substitutions asked for, once each.
+    // The typefaces drawn with, and the substitutions asked for, once each.
     private sealed class Fonts
     {
-        private readonly PdfDocumentBuilder builder;
         private readonly Application application;
-        private readonly Dictionary<string, (AddedFont? TrueType, string Family)> substitutions = new();
-        private readonly Dictionary<Standard14Font, AddedFont> standardFonts = new();
+        private readonly Dictionary<string, (SKTypeface? Handed, string Family)> substitutions = new();
+        private readonly Dictionary<(string Family, bool Bold), SKTypeface> installed = new();
 
-        internal Fonts(PdfDocumentBuilder builder, Application application)
+        internal Fonts(Application application)
         {
-            this.builder = builder;
             this.application = application;
         }
 
-        internal (AddedFont Font, bool Standard) Get(string name, bool bold)
+        internal SKTypeface Get(string name, bool bold)
         {
-            if (StandardFamilies.Any(family => name.StartsWith(family, StringComparison.OrdinalIgnoreCase)))
+            string? family = StandardFamilies.FirstOrDefault(standard => name.StartsWith(standard.Key, StringComparison.OrdinalIgnoreCase)).Value;
+            if (family == null)
             {
-                return (Standard(name, bold), true);
+                if (!substitutions.TryGetValue(name, out var substitution))
+                {
+                    var args = application.RaiseSubstituteFont(name);
+                    SKTypeface? handed = args.AlternateFontStream != null ? SKTypeface.FromStream(args.AlternateFontStream) : null;
+                    substitution = substitutions[name] = (handed, args.AlternateFontName ?? name);
+                }
+
+                if (substitution.Handed is { } typeface)
+                {
+                    return typeface;
+                }
+
+                family = substitution.Family;
             }
 
-            if (!substitutions.TryGetValue(name, out var substitution))
+            if (!installed.TryGetValue((family, bold), out var match))
             {
-                var args = application.RaiseSubstituteFont(name);
-                using var bytes = new MemoryStream();
-                args.AlternateFontStream?.CopyTo(bytes);
-                AddedFont? trueType = args.AlternateFontStream != null ? builder.AddTrueTypeFont(bytes.ToArray()) : null;
-                substitution = substitutions[name] = (trueType, args.AlternateFontName ?? name);
+                var style = bold ? SKFontStyle.Bold : SKFontStyle.Normal;
+                match = installed[(family, bold)] = SKFontManager.Default.MatchFamily(family, style) ?? SKTypeface.FromFamilyName(null, style);
             }
 
-            return substitution.TrueType is { } font ? (font, false) : (Standard(substitution.Family, bold), true);
-        }
-
-        private AddedFont Standard(string family, bool bold)
-        {
-            Standard14Font standard = family.StartsWith("Times", StringComparison.OrdinalIgnoreCase) ? (bold ? Standard14Font.TimesBold : Standard14Font.TimesRoman)
-                : family.StartsWith("Courier", StringComparison.OrdinalIgnoreCase) ? (bold ? Standard14Font.CourierBold : Standard14Font.Courier)
-                : (bold ? Standard14Font.HelveticaBold : Standard14Font.Helvetica);
-            if (!standardFonts.TryGetValue(standard, out var font))
-            {
-                font = standardFonts[standard] = builder.AddStandard14Font(standard);
-            }
-
-            return font;
+            return match;
         }
     }
 }

@@ -84,6 +84,30 @@ public class SpreadsheetMergeTests
     }
 
     [Fact]
+    public void Merge_to_pdf_writes_non_ascii_text_in_the_font_that_IXNENEX_FONT_DIR_hands_over()
+    {
+        string fontDir = Directory.CreateTempSubdirectory().FullName;
+        File.Copy("/usr/share/fonts/truetype/crosextra/Carlito-Regular.ttf", Path.Combine(fontDir, "Carlito.ttf"));
+        string? saved = Environment.GetEnvironmentVariable("IXNENEX_FONT_DIR");
+        Environment.SetEnvironmentVariable("IXNENEX_FONT_DIR", fontDir);
+        try
+        {
+            var template = Workbook(package => package.Workbook.Worksheets.Add("Sheet1").Cells["A1"].Value = "Customer: @Customer");
+            var result = Merge(new() { ["row"] = """{"Customer":"Zürich Café — Ødegård"}""" }, template);
+
+            using var pdf = PdfReader.Open(Assert.IsType<FileStreamResult>(result).FileStream);
+            var page = pdf.GetPage(1);
+            Assert.Contains("Customer: Zürich Café — Ødegård", page.Text);
+            Assert.All(page.Letters, letter => Assert.EndsWith("Carlito", letter.FontName));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("IXNENEX_FONT_DIR", saved);
+            Directory.Delete(fontDir, true);
+        }
+    }
+
+    [Fact]
     public void Merge_to_xlsm_keeps_the_macros_and_the_passwords_encrypt_and_reserve_writing()
     {
         const string macro = "Sub Hello()\r\nEnd Sub\r\n";
