@@ -69,7 +69,7 @@ public class SpellCheckerTests : IDisposable
         Assert.True((bool)misspelt["HasSpellingError"]!);
         Assert.Contains("simple", Suggestions(misspelt));
 
-        foreach (string word in new[] { "simple", "cats", "undo" })
+        foreach (string word in new[] { "simple", "cats", "undo", "sim\u00ADple" }) // IGNORE drops the soft hyphen
         {
             JObject correct = Suggest(word);
             Assert.False((bool)correct["HasSpellingError"]!, word);
@@ -92,6 +92,7 @@ public class SpellCheckerTests : IDisposable
     public void AddWord_without_a_user_appends_to_the_custom_dictionary()
     {
         Assert.True(IsMisspelt("zorblax"));
+        File.WriteAllText(customDic, "zorblaxes\r\n");
 
         Suggest("zorblax", addWord: true);
 
@@ -144,12 +145,14 @@ public class SpellCheckerTests : IDisposable
     }
 
     [Fact]
-    public void Suggestions_come_from_REP_rules_and_single_edits()
+    public void Suggestions_come_from_REP_rules_single_edits_and_n_grams()
     {
         Assert.Contains("telephone", Suggestions(Suggest("telefone"))); // REP f ph
         Assert.Contains("this", Suggestions(Suggest("tihs")));          // swapped letters
         Assert.Contains("text", Suggestions(Suggest("texxt")));         // extra letter
         Assert.Contains("simple", Suggestions(Suggest("simpke")));      // wrong letter
         Assert.Contains("this is", Suggestions(Suggest("thisis")));     // two words
+        Assert.Contains("telephone", Suggestions(Suggest("telphne")));  // n-gram: root word
+        Assert.Contains("cats", Suggestions(Suggest("kaats")));         // n-gram: suffixed form
     }
 }

@@ -1494,7 +1494,7 @@ namespace Syncfusion.EJ2.SpellChecker
             int num = 0;
             List<string> list = entry.Values.ElementAt(0);
             string text = entry.Keys.ElementAt(0);
-            if (num < suggestions.Length && ((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !list.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && !list.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"]))))
+            if (num < suggestions.Length && !(currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && list.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) && !(currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && list.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"])))
             {
                 suggestions[num].Word = text;
                 if (suggestions[num].Word == null)
@@ -1529,7 +1529,7 @@ namespace Syncfusion.EJ2.SpellChecker
                         string value2 = SpellCheckDictionary.Reversed(entry2.Add);
                         if (string.IsNullOrEmpty(value2) || (badWord.Length > value2.Length && badWord.Substring(badWord.Length - value2.Length).Equals(entry2.Add, StringComparison.Ordinal)))
                         {
-                            if (entry2.ContinuousClass != null && ((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry2.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && !entry2.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"]))))
+                            if (entry2.ContinuousClass == null || !((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && entry2.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && entry2.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"]))))
                             {
                                 string text2 = SuffixAdd(entry2, text);
                                 if (text2.Length != 0 && num < suggestions.Length)
@@ -1605,7 +1605,7 @@ namespace Syncfusion.EJ2.SpellChecker
                         string remove = entry4.Add;
                         if (remove.Length == 0 || (badWord.Length > remove.Length && badWord.StartsWith(remove, StringComparison.Ordinal)))
                         {
-                            if (entry4.ContinuousClass == null || (entry4.ContinuousClass != null && ((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry4.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && !entry4.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"])))))
+                            if (entry4.ContinuousClass == null || (entry4.ContinuousClass != null && !((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && entry4.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && entry4.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"])))))
                             {
                                 string text4 = PrefixAdd(entry4, text);
                                 if (text4.Length != 0 && num < suggestions.Length)
@@ -1777,7 +1777,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 char[] ignore = currentSpellDictionary.Flag.RuleTypes["IGNORE"].ToCharArray();
                 for (int j = 0; j < ignore.Length; j++)
                 {
-                    word = word.Replace(ignore[j], ' ');
+                    word = word.Replace(ignore[j].ToString(), string.Empty);
                 }
 
                 if (word.Length == 0)

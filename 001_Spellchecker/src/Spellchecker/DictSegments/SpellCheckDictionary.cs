@@ -174,7 +174,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 lock (AddToDictionaryLock)
                 {
                     string customDictText = File.ReadAllText(CustomDicPath);
-                    if (string.IsNullOrEmpty(customDictText) || !customDictText.Contains(textToAdd))
+                    if (string.IsNullOrEmpty(customDictText) || !customDictText.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None).Contains(textToAdd))
                     {
                         File.AppendAllText(CustomDicPath, textToAdd + "\r\n");
                     }
