@@ -193,7 +193,7 @@ public class SpreadsheetOpenSaveTests
             sheet.Cells["A5"].Formula = "2.5*2";
         });
         var rows = new JArray(Enumerable.Range(0, 5).Select(row =>
-            new JObject { ["index"] = row, ["cells"] = new JArray(new JObject { ["formula"] = "=formula" }) }));
+            new JObject { ["index"] = row, ["cells"] = new JArray(new JObject { ["formula"] = "=formula", ["value"] = JValue.CreateNull() }) }));
         string json = new JObject { ["Workbook"] = new JObject { ["sheets"] = new JArray(new JObject { ["name"] = "F", ["rows"] = rows }) } }.ToString();
 
         string enriched = ConditionalFormatEnricher.Enrich(json, new MemoryStream(bytes));

@@ -260,7 +260,7 @@ public static class ConditionalFormatEnricher
                 colCounter = colIdx + 1;
 
                 if (cellNode["formula"] == null) continue;
-                if (cellNode["value"] != null) continue;
+                if (cellNode["value"] != null && cellNode["value"].Type != Newtonsoft.Json.Linq.JTokenType.Null) continue;
 
                 Syncfusion.XlsIO.IRange xlsCell;
                 try { xlsCell = xlsSheet.Range[rowIdx + 1, colIdx + 1]; }
