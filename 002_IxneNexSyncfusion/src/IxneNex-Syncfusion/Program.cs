@@ -16,7 +16,7 @@ public class Program
 
         var builder = WebApplication.CreateBuilder(args);
 
-        var sidecarKey = builder.Configuration.GetValue<string>("SIDECAR_KEY") ?? string.Empty;
+        var sidecarKey = builder.Configuration.GetValue<string>(SidecarKeyMiddleware.ConfigKey) ?? string.Empty;
         if (SidecarKeyMiddleware.MustRefuseToStart(sidecarKey, Environment.GetEnvironmentVariable("SIDECAR_BIND_HOST"), builder.Environment.IsDevelopment()))
         {
             const string missingKeyMessage = "SIDECAR_KEY is not set. Outside Development this service listens on every interface and must not run without the key: set SIDECAR_KEY (Cloud Run: deploy-test.ps1 / deploy-prod.ps1 take it from env-test / env-production),or SIDECAR_BIND_HOST=127.0.0.1 for a local-only sidecar.";

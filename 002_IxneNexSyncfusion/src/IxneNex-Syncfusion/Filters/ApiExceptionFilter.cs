@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace ValreDor.Filters;
 
 /// <summary>
-/// Decision 6 for exceptions that leave an action: an <see cref="ApiException"/> becomes its own
+/// For exceptions that leave an action: an <see cref="ApiException"/> becomes its own
 /// status and code; anything else becomes 500 INTERNAL_ERROR, logged, with no exception text in
 /// the body.
 /// </summary>

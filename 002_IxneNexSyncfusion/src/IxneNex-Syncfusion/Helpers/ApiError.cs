@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace ValreDor.Helpers;
 
 /// <summary>
-/// Decision 6 shared non-2xx response builder. Produces the camelCase
+/// Shared non-2xx response builder. Produces the camelCase
 /// { error, message, correlationId } body.
 ///
 /// Use <see cref="BadRequest"/> for controlled 4xx errors and
@@ -34,7 +34,7 @@ public static class ApiError
     }
 
     /// <summary>
-    /// Shared serializer: the Decision 6 { error, message, correlationId } point.
+    /// Shared serializer: the { error, message, correlationId } point.
     /// Status <c>&gt;=500</c> logs as error, otherwise as warning.
     /// </summary>
     public static ObjectResult Build(
@@ -53,7 +53,7 @@ public static class ApiError
     }
 
     /// <summary>
-    /// Build a Decision 6 response from a caught exception. Never echoes exception
+    /// Build the error response from a caught exception. Never echoes exception
     /// text in the body; the exception is logged server-side only.
     /// </summary>
     public static ObjectResult BuildFromException(
@@ -95,7 +95,7 @@ public static class ApiError
 
     private static ObjectResult BuildResult(ErrorResponse body, int statusCode)
     {
-        var result = new ObjectResult(body)
+        return new ObjectResult(body)
         {
             StatusCode = statusCode,
             ContentTypes = new Microsoft.AspNetCore.Mvc.Formatters.MediaTypeCollection
@@ -103,7 +103,6 @@ public static class ApiError
                 "application/json"
             }
         };
-        return result;
     }
 
     private static void Log(

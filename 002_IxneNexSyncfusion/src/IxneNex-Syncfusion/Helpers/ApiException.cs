@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Http;
 namespace ValreDor.Helpers;
 
 /// <summary>
-/// Decision 6 controlled-error carrier with a machine-readable <see cref="Code"/>
+/// Controlled-error carrier with a machine-readable <see cref="Code"/>
 /// and the HTTP <see cref="StatusCode"/> to report.
 ///
 /// Use <see cref="StatusCode"/>=400 for controlled caller/business errors and

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace ValreDor.Models;
 
 /// <summary>
-/// Decision 6: every non-2xx response from this service uses this camelCase
+/// Every non-2xx response from this service uses this camelCase
 /// { error, message, correlationId } shape.
 /// </summary>
 public sealed class ErrorResponse

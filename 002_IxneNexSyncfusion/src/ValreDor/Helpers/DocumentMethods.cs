@@ -217,10 +217,10 @@ namespace ValreDor.Helpers
         {
             if (data.ContainsKey(key))
             {
-                string[] s = (string[])data[key];
-                if (s.Length > 0)
+                string[] values = (string[])data[key];
+                if (values.Length > 0)
                 {
-                    return s[0];
+                    return values[0];
                 }
             }
             return "";
@@ -382,7 +382,7 @@ namespace ValreDor.Helpers
 
             try
             {
-                var prop = ((object)args).GetType().GetProperty("AlternateFontStream");
+                var prop = args.GetType().GetProperty("AlternateFontStream");
                 if (prop != null && prop.CanWrite)
                 {
                     byte[] fontData = GetFontData(fontName);
@@ -486,10 +486,10 @@ namespace ValreDor.Helpers
             MemoryStream dataStream = new MemoryStream();
             using (Tiff image = Tiff.ClientOpen("in-memory", "r", tiffStream, new TiffStream()))
             {
-                FieldValue[] value = image.GetField(TiffTag.IMAGEWIDTH);
-                int width = value[0].ToInt();
-                FieldValue[] val = image.GetField(TiffTag.IMAGELENGTH);
-                int height = val[0].ToInt();
+                FieldValue[] widthField = image.GetField(TiffTag.IMAGEWIDTH);
+                int width = widthField[0].ToInt();
+                FieldValue[] heightField = image.GetField(TiffTag.IMAGELENGTH);
+                int height = heightField[0].ToInt();
                 int[] raster = new int[height * width];
                 if (!image.ReadRGBAImage(width, height, raster))
                 {
@@ -505,11 +505,11 @@ namespace ValreDor.Helpers
                         int dstIndex = ((bitmap.Height - y - 1) * bitmap.RowBytes);
                         for (int x = 0; x < bitmap.Width; x++)
                         {
-                            int a = raster[srcIndex++];
-                            pixelBytes[dstIndex++] = (byte)((a >> 16) & 0xff);
-                            pixelBytes[dstIndex++] = (byte)((a >> 8) & 0xff);
-                            pixelBytes[dstIndex++] = (byte)((a >> 0) & 0xff);
-                            pixelBytes[dstIndex++] = (byte)((a >> 24) & 0xff);
+                            int pixel = raster[srcIndex++];
+                            pixelBytes[dstIndex++] = (byte)((pixel >> 16) & 0xff);
+                            pixelBytes[dstIndex++] = (byte)((pixel >> 8) & 0xff);
+                            pixelBytes[dstIndex++] = (byte)((pixel >> 0) & 0xff);
+                            pixelBytes[dstIndex++] = (byte)((pixel >> 24) & 0xff);
                         }
                     }
                     var colors = new SKColor[pixelBytes.Length / 4];
@@ -528,7 +528,7 @@ namespace ValreDor.Helpers
             return dataStream;
         }
 
-        private static Stream ConvertMetafileToRasterImage(Stream ImageStream)
+        private static Stream ConvertMetafileToRasterImage(Stream imageStream)
         {
             // Metafiles (*.wmf or *.emf) are not supported by the cross-platform PDF library, so a placeholder image is returned instead.
             return GetManifestResourceStream("ImageNotFound.jpg");

@@ -78,7 +78,7 @@ public static class PdfLayoutGuard
     private static string BodyText(WordDocument doc)
     {
         var sb = new StringBuilder();
-        foreach (WSection section in doc.Sections.Cast<WSection>())
+        foreach (WSection section in doc.Sections)
         {
             foreach (WParagraph paragraph in section.Body.ChildEntities.OfType<WParagraph>())
                 sb.Append(paragraph.Text).Append(' ');
@@ -90,7 +90,7 @@ public static class PdfLayoutGuard
         using var stream = new MemoryStream(pdfBytes);
         using var pdf = new PdfLoadedDocument(stream);
         var sb = new StringBuilder();
-        foreach (Syncfusion.Pdf.PdfPageBase page in pdf.Pages.Cast<Syncfusion.Pdf.PdfPageBase>())
+        foreach (Syncfusion.Pdf.PdfPageBase page in pdf.Pages)
             sb.Append(page.ExtractText()).Append(' ');
         return Normalize(sb.ToString());
     }

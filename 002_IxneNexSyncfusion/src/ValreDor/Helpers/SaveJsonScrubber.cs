@@ -75,11 +75,11 @@ public static class SaveJsonScrubber
                     if (rangeToken is null || rangeToken.Type != JTokenType.String) continue;
                     string? raw = (string?)rangeToken;
                     if (raw is null) continue;
-                    string normalized_range = NormalizeRange(raw);
-                    if (string.Equals(normalized_range, raw, StringComparison.Ordinal)) continue;
+                    string normalizedRange = NormalizeRange(raw);
+                    if (string.Equals(normalizedRange, raw, StringComparison.Ordinal)) continue;
                     if (rangeSamples.Count < SampleLimit)
-                        rangeSamples.Add($"{sheetName}:{Escape(raw)}->{Escape(normalized_range)}");
-                    cf["range"] = normalized_range;
+                        rangeSamples.Add($"{sheetName}:{Escape(raw)}->{Escape(normalizedRange)}");
+                    cf["range"] = normalizedRange;
                     normalized++;
                 }
             }

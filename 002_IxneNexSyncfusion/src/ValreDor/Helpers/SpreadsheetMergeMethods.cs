@@ -233,18 +233,18 @@ public static class SpreadsheetMergeMethods
 
         HashSet<string> keep = new(includeSheets, StringComparer.Ordinal);
         List<IWorksheet> toRemove = new();
-        bool anyRemoval = false;
+        bool anyKept = false;
         foreach (IWorksheet sheet in workbook.Worksheets)
         {
             if (keep.Contains(sheet.Name))
             {
-                anyRemoval = true;
+                anyKept = true;
                 continue;
             }
             toRemove.Add(sheet);
         }
 
-        if (!anyRemoval)
+        if (!anyKept)
         {
             return;
         }
@@ -370,7 +370,7 @@ public static class SpreadsheetMergeMethods
                     {
                         continue;
                     }
-                    object? cached = cell.CalculatedValue;
+                    _ = cell.CalculatedValue;
                 }
             }
         }
