@@ -464,7 +464,7 @@ namespace Syncfusion.EJ2.SpellChecker
         private static string PrefixAdd(Entry entry, string word)
         {
             string add = entry.Add;
-            string remove = entry.Remove != null ? entry.Remove!.ToString() : string.Empty;
+            string remove = entry.Remove != null ? entry.Remove.ToString() : string.Empty;
 
             if (word.Length > remove.Length && entry.Match != null && entry.Match.IsMatch(word))
             {
@@ -480,7 +480,7 @@ namespace Syncfusion.EJ2.SpellChecker
         private static string SuffixAdd(Entry entry, string word)
         {
             string add = entry.Add;
-            string remove = entry.Remove != null ? entry.Remove!.ToString() : string.Empty;
+            string remove = entry.Remove != null ? entry.Remove.ToString() : string.Empty;
 
             if (word.Length > remove.Length && entry.Match != null && entry.Match.IsMatch(word))
             {
@@ -494,74 +494,74 @@ namespace Syncfusion.EJ2.SpellChecker
         }
 
         // Suggestion
-        private static int GetCommonSubSequenceLength(string s, string text2)
+        private static int GetCommonSubSequenceLength(string text1, string text2)
         {
-            LongestCommonSubSequence(s, text2, out int length, out int index, out int[] commonArray);
+            LongestCommonSubSequence(text1, text2, out int row, out int lastColumn, out int[] commonArray);
             if (commonArray == null)
             {
                 return 0;
             }
 
-            int l = index;
-            int r = 0;
-            while ((length != 0) && (l != 0))
+            int column = lastColumn;
+            int count = 0;
+            while ((row != 0) && (column != 0))
             {
-                if (commonArray[length * (index + 1) + l] == 1)
+                if (commonArray[row * (lastColumn + 1) + column] == 1)
                 {
-                    r++;
-                    length--;
-                    l--;
+                    count++;
+                    row--;
+                    column--;
                 }
-                else if (commonArray[length * (index + 1) + l] == 0)
+                else if (commonArray[row * (lastColumn + 1) + column] == 0)
                 {
-                    length--;
+                    row--;
                 }
                 else
                 {
-                    l--;
+                    column--;
                 }
             }
 
-            return r;
+            return count;
         }
 
-        private static void LongestCommonSubSequence(string text, string text2, out int length, out int index, out int[] commonArray)
+        private static void LongestCommonSubSequence(string text1, string text2, out int length1, out int length2, out int[] commonArray)
         {
-            length = text.Length;
-            index = text2.Length;
+            length1 = text1.Length;
+            length2 = text2.Length;
 
-            int lengthLimit = index + 1;
+            int rowWidth = length2 + 1;
 
-            int[] numArray = new int[(length + 1) * lengthLimit];
-            commonArray = new int[(length + 1) * lengthLimit];
+            int[] lengths = new int[(length1 + 1) * rowWidth];
+            commonArray = new int[(length1 + 1) * rowWidth];
 
-            for (int i = 1; i <= length; i++)
+            for (int i = 1; i <= length1; i++)
             {
-                int num2 = i - 1;
-                for (int j = 1; j <= index; j++)
+                int previousRow = i - 1;
+                for (int j = 1; j <= length2; j++)
                 {
-                    int num4 = (i * lengthLimit) + j;
-                    int num5 = j - 1;
-                    int num6 = num2 * lengthLimit;
-                    if (text[num2] == text2[num5])
+                    int cell = (i * rowWidth) + j;
+                    int previousColumn = j - 1;
+                    int previousRowStart = previousRow * rowWidth;
+                    if (text1[previousRow] == text2[previousColumn])
                     {
-                        numArray[num4] = numArray[num6 + num5] + 1;
-                        commonArray[num4] = 1;
+                        lengths[cell] = lengths[previousRowStart + previousColumn] + 1;
+                        commonArray[cell] = 1;
                     }
                     else
                     {
-                        int num7 = numArray[num6 + j];
-                        int num8 = numArray[num4 - 1];
+                        int upLength = lengths[previousRowStart + j];
+                        int leftLength = lengths[cell - 1];
 
-                        if (num7 >= num8)
+                        if (upLength >= leftLength)
                         {
-                            numArray[num4] = num7;
-                            commonArray[num4] = 0;
+                            lengths[cell] = upLength;
+                            commonArray[cell] = 0;
                         }
                         else
                         {
-                            numArray[num4] = num8;
-                            commonArray[num4] = 1;
+                            lengths[cell] = leftLength;
+                            commonArray[cell] = 1;
                         }
                     }
                 }
@@ -572,39 +572,39 @@ namespace Syncfusion.EJ2.SpellChecker
 
         private static int GetCommonCharacterPositions(string text1, string text2, ref bool isSwap)
         {
-            string text = text2.ToLower();
-            int index = 0;
-            int num2 = 0;
-            int num3 = 0;
-            int num4 = 0;
+            string lowerText2 = text2.ToLower();
+            int matches = 0;
+            int mismatches = 0;
+            int firstMismatch = 0;
+            int secondMismatch = 0;
 
             int i = 0;
 
-            while ((i < text.Length) && (i < text1.Length))
+            while ((i < lowerText2.Length) && (i < text1.Length))
             {
-                if (text1[i] == text[i])
+                if (text1[i] == lowerText2[i])
                 {
-                    index++;
+                    matches++;
                 }
                 else
                 {
-                    if (num2 == 0)
+                    if (mismatches == 0)
                     {
-                        num3 = i;
+                        firstMismatch = i;
                     }
-                    else if (num2 == 1)
+                    else if (mismatches == 1)
                     {
-                        num4 = i;
+                        secondMismatch = i;
                     }
 
-                    num2++;
+                    mismatches++;
                 }
 
                 i++;
             }
 
-            isSwap = (((num2 == 2) && (i == text.Length)) && (i < text1.Length)) && ((text1[num3] == text[num4]) && (text1[num4] == text[num3]));
-            return index;
+            isSwap = (((mismatches == 2) && (i == lowerText2.Length)) && (i < text1.Length)) && ((text1[firstMismatch] == lowerText2[secondMismatch]) && (text1[secondMismatch] == lowerText2[firstMismatch]));
+            return matches;
         }
 
         private static int GetLeftStringIndex(string text1, string text2)
@@ -625,7 +625,7 @@ namespace Syncfusion.EJ2.SpellChecker
             return index;
         }
 
-        private static int NGramMethod(string text1, int index, string text2, NGramOption option)
+        private static int NGramMethod(string text1, int n, string text2, NGramOption option)
         {
             if (text2.Length == 0)
             {
@@ -640,115 +640,115 @@ namespace Syncfusion.EJ2.SpellChecker
             int result;
             if (HasFlag(option, NGramOption.Weighted))
             {
-                result = FindNGramWeighted(index, text1, text2);
+                result = FindNGramWeighted(n, text1, text2);
             }
             else
             {
-                result = FindNGramNonWeighted(index, text1, text2);
+                result = FindNGramNonWeighted(n, text1, text2);
             }
 
-            int num2;
+            int penalty;
             if (HasFlag(option, NGramOption.LongerWorst))
             {
-                num2 = ((text2.Length - text1.Length) - 2);
+                penalty = ((text2.Length - text1.Length) - 2);
             }
             else if (HasFlag(option, NGramOption.Mismatch))
             {
-                num2 = (Math.Abs(text2.Length - text1.Length) - 2);
+                penalty = (Math.Abs(text2.Length - text1.Length) - 2);
             }
             else
             {
-                num2 = 0;
+                penalty = 0;
             }
 
-            if (num2 > 0)
+            if (penalty > 0)
             {
-                result -= num2;
+                result -= penalty;
             }
 
             return result;
         }
 
-        private static int FindNGramWeighted(int index, string text1, string text2)
+        private static int FindNGramWeighted(int n, string text1, string text2)
         {
-            int value = 0;
-            int num2 = text1.Length - 1;
-            for (int i = 0; i <= num2; i++)
+            int score = 0;
+            int lastIndex = text1.Length - 1;
+            for (int i = 0; i <= lastIndex; i++)
             {
                 if (text2.Contains(text1[i].ToString()))
                 {
-                    value++;
+                    score++;
                 }
-                else if ((i == 0) || (i == num2))
+                else if ((i == 0) || (i == lastIndex))
                 {
-                    value -= 2;
+                    score -= 2;
                 }
                 else
                 {
-                    value--;
+                    score--;
                 }
             }
 
-            for (int j = 2; j <= index; j++)
+            for (int j = 2; j <= n; j++)
             {
-                int num5 = 0;
-                int num6 = text1.Length - j;
-                for (int k = 0; k <= num6; k++)
+                int gramScore = 0;
+                int lastStart = text1.Length - j;
+                for (int k = 0; k <= lastStart; k++)
                 {
                     if (text2.Contains(text1.Substring(k, j)))
                     {
-                        num5++;
+                        gramScore++;
                     }
-                    else if ((k == 0) || (k == num6))
+                    else if ((k == 0) || (k == lastStart))
                     {
-                        num5 -= 2;
+                        gramScore -= 2;
                     }
                     else
                     {
-                        num5--;
+                        gramScore--;
                     }
                 }
 
-                value += num5;
+                score += gramScore;
             }
 
-            return value;
+            return score;
         }
 
-        private static int FindNGramNonWeighted(int index, string text1, string text2)
+        private static int FindNGramNonWeighted(int n, string text1, string text2)
         {
-            int num = 0;
+            int matches = 0;
             for (int i = 0; i < text1.Length; i++)
             {
                 if (text2.Contains(text1[i].ToString()))
                 {
-                    num++;
+                    matches++;
                 }
             }
 
-            int num2 = num;
-            for (int j = 2; (j <= index) && (num >= 2); j++)
+            int total = matches;
+            for (int j = 2; (j <= n) && (matches >= 2); j++)
             {
-                int num4 = 0;
-                int num5 = text1.Length - j;
-                for (int k = 0; k <= num5; k++)
+                int gramMatches = 0;
+                int lastStart = text1.Length - j;
+                for (int k = 0; k <= lastStart; k++)
                 {
                     if (text2.Contains(text1.Substring(k, j)))
                     {
-                        num4++;
+                        gramMatches++;
                     }
                 }
 
-                num = num4;
-                num2 += num;
+                matches = gramMatches;
+                total += matches;
             }
 
-            return num2;
+            return total;
         }
 
         private static bool HasFlag(NGramOption option, NGramOption flag)
         {
-            return ((option & flag) == flag) ? true : false;
+            return (option & flag) == flag;
         }
 
         // Suggestion
@@ -776,10 +776,9 @@ namespace Syncfusion.EJ2.SpellChecker
                 return true;
             }
 
-            string s = text;
-            for (int i = 0; i < s.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                if (char.IsDigit(s[i]))
+                if (char.IsDigit(text[i]))
                 {
                     return true;
                 }
@@ -814,13 +813,13 @@ namespace Syncfusion.EJ2.SpellChecker
 
         private static string ConstructRule(string rootWord, string word, SpellCheckDictionary spellCheckDictionary)
         {
-            string frule = TestPrefix(rootWord, word, spellCheckDictionary);
-            if (frule == null)
+            string rule = TestPrefix(rootWord, word, spellCheckDictionary);
+            if (rule == null)
             {
-                frule = TestSuffix(rootWord, word, null, null, false, spellCheckDictionary);
+                rule = TestSuffix(rootWord, word, null, null, false, spellCheckDictionary);
             }
 
-            return frule;
+            return rule;
         }
 
         /// <summary>
@@ -848,21 +847,21 @@ namespace Syncfusion.EJ2.SpellChecker
                 }
             }
 
-            foreach (Dictionary<string, Entry> entry in preCondition)
+            foreach (Dictionary<string, Entry> condition in preCondition)
             {
-                string key = entry.Keys.ElementAt(0);
-                Entry value1 = entry.Values.ElementAt(0);
+                string key = condition.Keys.ElementAt(0);
+                Entry prefixEntry = condition.Values.ElementAt(0);
                 if (spellCheckDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && spellCheckDictionary.Flag.RuleTypes.ContainsKey("COMPOUNDPERMITFLAG"))
                 {
                     string onlyincompoundValue = spellCheckDictionary.Flag.RuleTypes["ONLYINCOMPOUND"];
                     string compoundpermitValue = spellCheckDictionary.Flag.RuleTypes["COMPOUNDPERMITFLAG"];
-                    if (value1.ContinuousClass != null && (value1.ContinuousClass.Contains(onlyincompoundValue) || !value1.ContinuousClass.Contains(compoundpermitValue)))
+                    if (prefixEntry.ContinuationClasses != null && (prefixEntry.ContinuationClasses.Contains(onlyincompoundValue) || !prefixEntry.ContinuationClasses.Contains(compoundpermitValue)))
                     {
                         continue;
                     }
                 }
 
-                string wordPrefix = TestWordPrefix(rootWord, key, value1, word, spellCheckDictionary);
+                string wordPrefix = TestWordPrefix(rootWord, key, prefixEntry, word, spellCheckDictionary);
 
                 if (wordPrefix != null)
                 {
@@ -887,33 +886,33 @@ namespace Syncfusion.EJ2.SpellChecker
         {
             if (word.Length - entry.Add.Length > 0)
             {
-                string val;
+                string stem;
                 string remove = entry.Remove == null ? string.Empty : entry.Remove.ToString();
                 string extension = word.Substring(entry.Add.Length);
                 if (string.IsNullOrEmpty(remove))
                 {
-                    val = extension;
+                    stem = extension;
                 }
                 else if (string.IsNullOrEmpty(extension))
                 {
-                    val = remove;
+                    stem = remove;
                 }
                 else
                 {
-                    val = remove + extension;
+                    stem = remove + extension;
                 }
 
-                if (CheckCondition(entry.Match, val))
+                if (CheckCondition(entry.Match, stem))
                 {
-                    if (val == rootWord)
+                    if (stem == rootWord)
                     {
-                        if (entry.ContinuousClass == null || (entry.ContinuousClass != null && spellCheckDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry.ContinuousClass.Contains(spellCheckDictionary.Flag.RuleTypes["NEEDAFFIX"])))
+                        if (entry.ContinuationClasses == null || (entry.ContinuationClasses != null && spellCheckDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry.ContinuationClasses.Contains(spellCheckDictionary.Flag.RuleTypes["NEEDAFFIX"])))
                         {
                             return prefixFlag;
                         }
                     }
 
-                    string wordSuffix = TestSuffix(rootWord, val, prefixFlag, entry, true, spellCheckDictionary);
+                    string wordSuffix = TestSuffix(rootWord, stem, prefixFlag, entry, true, spellCheckDictionary);
                     if (wordSuffix != null)
                     {
                         return wordSuffix;
@@ -943,12 +942,12 @@ namespace Syncfusion.EJ2.SpellChecker
                 checkCompoundFlag = spellCheckDictionary.Flag.RuleTypes["ONLYINCOMPOUND"];
             }
 
-            if (prefixEntry != null && prefixEntry.ContinuousClass != null && spellCheckDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX"))
+            if (prefixEntry != null && prefixEntry.ContinuationClasses != null && spellCheckDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX"))
             {
                 string needAffix = spellCheckDictionary.Flag.RuleTypes["NEEDAFFIX"];
-                nextAffix = !prefixEntry.ContinuousClass.Contains(needAffix);
+                nextAffix = !prefixEntry.ContinuationClasses.Contains(needAffix);
             }
-            else if (prefixEntry != null && prefixEntry.ContinuousClass == null)
+            else if (prefixEntry != null && prefixEntry.ContinuationClasses == null)
             {
                 nextAffix = true;
             }
@@ -974,7 +973,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 string key = suffix.Keys.ElementAt(0);
                 Entry entry = suffix.Values.ElementAt(0);
 
-                if (((!isCrossProduct && prefixEntry == null) || nextAffix) || (entry.ContinuousClass != null && spellCheckDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry.ContinuousClass.Contains(spellCheckDictionary.Flag.RuleTypes["NEEDAFFIX"])))
+                if (((!isCrossProduct && prefixEntry == null) || nextAffix) || (entry.ContinuationClasses != null && spellCheckDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry.ContinuationClasses.Contains(spellCheckDictionary.Flag.RuleTypes["NEEDAFFIX"])))
                 {
                     string suffixRule = TestWordSuffix(rootWord, key, entry, word, prefixFlag, prefixEntry, checkCompoundFlag, isCrossProduct, spellCheckDictionary);
 
@@ -1013,9 +1012,9 @@ namespace Syncfusion.EJ2.SpellChecker
                 string extractWord = word.Substring(0, wordLength) + remove.ToString().Replace("$", string.Empty);
                 if (pattern.IsMatch(extractWord))
                 {
-                    if (extractWord == rootWord || (prefixEntry != null && prefixEntry.ContinuousClass != null && prefixEntry.ContinuousClass.Contains(affixKey)))
+                    if (extractWord == rootWord || (prefixEntry != null && prefixEntry.ContinuationClasses != null && prefixEntry.ContinuationClasses.Contains(affixKey)))
                     {
-                        if (!isCrossProduct || (prefixEntry != null && entry.ContinuousClass != null && entry.ContinuousClass.Contains(prefixFlag)))
+                        if (!isCrossProduct || (prefixEntry != null && entry.ContinuationClasses != null && entry.ContinuationClasses.Contains(prefixFlag)))
                         {
                             return affixKey;
                         }
@@ -1035,25 +1034,25 @@ namespace Syncfusion.EJ2.SpellChecker
             }
 
             int counter = -1;
-            int num2 = 0;
+            int repeats = 0;
             StringBuilder sb = new StringBuilder(word.Length);
             for (int i = 2; i < word.Length; i++)
             {
                 if (word[i] == word[i - 2])
                 {
-                    num2++;
-                    if ((num2 == 3) || ((num2 == 2) && (i >= 4)))
+                    repeats++;
+                    if ((repeats == 3) || ((repeats == 2) && (i >= 4)))
                     {
                         sb.Clear();
                         sb.Append(word, 0, i - 1);
                         sb.Append(word, i + 1, (word.Length - i) - 1);
                         this.TestSuggestions(suggestions, sb.ToString(), ref counter);
-                        num2 = 0;
+                        repeats = 0;
                     }
                 }
                 else
                 {
-                    num2 = 0;
+                    repeats = 0;
                 }
             }
         }
@@ -1061,21 +1060,21 @@ namespace Syncfusion.EJ2.SpellChecker
         private void CheckBadCharacter(List<string> suggestions, string word)
         {
             int counter = 200;
-            string ruleName = currentSpellDictionary.Flag.RuleTypes["TRY"];
-            if (string.IsNullOrEmpty(ruleName))
+            string tryCharacters = currentSpellDictionary.Flag.RuleTypes["TRY"];
+            if (string.IsNullOrEmpty(tryCharacters))
             {
                 return;
             }
 
             StringBuilder sb = new StringBuilder(word);
-            for (int i = 0; i < ruleName.Length; i++)
+            for (int i = 0; i < tryCharacters.Length; i++)
             {
                 for (int j = sb.Length - 1; j >= 0; j--)
                 {
                     char ch = sb[j];
-                    if (ruleName[i] != ch)
+                    if (tryCharacters[i] != ch)
                     {
-                        sb[j] = ruleName[i];
+                        sb[j] = tryCharacters[i];
                         this.TestSuggestions(suggestions, sb.ToString(), ref counter);
                         sb[j] = ch;
                         if (counter == 0)
@@ -1104,8 +1103,8 @@ namespace Syncfusion.EJ2.SpellChecker
                 for (int j = i + 1; j < length; j++)
                 {
                     SwapString(stringBuilder, j, j - 1);
-                    int num4 = j - i;
-                    if (num4 >= 2)
+                    int distance = j - i;
+                    if (distance >= 2)
                     {
                         this.TestSuggestions(suggestions, stringBuilder.ToString(), ref counter);
                     }
@@ -1116,12 +1115,12 @@ namespace Syncfusion.EJ2.SpellChecker
             {
                 stringBuilder.Clear();
                 stringBuilder.Append(word);
-                int num6 = Math.Max(k - MaxDistance, 0);
-                for (int m = k - 1; m >= num6; m--)
+                int start = Math.Max(k - MaxDistance, 0);
+                for (int m = k - 1; m >= start; m--)
                 {
                     SwapString(stringBuilder, m, m + 1);
-                    int num7 = k - m;
-                    if (num7 >= 2)
+                    int distance = k - m;
+                    if (distance >= 2)
                     {
                         this.TestSuggestions(suggestions, stringBuilder.ToString(), ref counter);
                     }
@@ -1132,16 +1131,16 @@ namespace Syncfusion.EJ2.SpellChecker
         private void CheckForgotCharacter(List<string> suggestions, string word)
         {
             int counter = 200;
-            string ruleName = currentSpellDictionary.Flag.RuleTypes["TRY"];
+            string tryCharacters = currentSpellDictionary.Flag.RuleTypes["TRY"];
 
-            if (string.IsNullOrEmpty(ruleName))
+            if (string.IsNullOrEmpty(tryCharacters))
             {
                 return;
             }
 
             StringBuilder sb = new StringBuilder(word, (word.Length + 1));
 
-            foreach (char ch in ruleName)
+            foreach (char ch in tryCharacters)
             {
                 for (int i = sb.Length; i >= 0; i--)
                 {
@@ -1188,24 +1187,24 @@ namespace Syncfusion.EJ2.SpellChecker
                 return rules;
             }
 
-            string lower;
+            string variant;
             if (val.Length > 1)
             {
-                lower = val[0].ToString().ToLower() + val.Substring(1);
-                if (lower != val && this.currentSpellDictionary.DictionaryTable.TryGetValue(lower, out rules))
+                variant = val[0].ToString().ToLower() + val.Substring(1);
+                if (variant != val && this.currentSpellDictionary.DictionaryTable.TryGetValue(variant, out rules))
                 {
                     return rules;
                 }
 
-                if ((val.ToUpper() == val) && (lower != val) && this.currentSpellDictionary.DictionaryTable.TryGetValue(val.ToLower(), out rules))
+                if ((val.ToUpper() == val) && (variant != val) && this.currentSpellDictionary.DictionaryTable.TryGetValue(val.ToLower(), out rules))
                 {
                     return rules;
                 }
             }
             else
             {
-                lower = val.ToLower();
-                if (lower != val && this.currentSpellDictionary.DictionaryTable.TryGetValue(lower, out rules))
+                variant = val.ToLower();
+                if (variant != val && this.currentSpellDictionary.DictionaryTable.TryGetValue(variant, out rules))
                 {
                     return rules;
                 }
@@ -1215,9 +1214,9 @@ namespace Syncfusion.EJ2.SpellChecker
             if (val.Length > 2)
             {
                 // If val is ABCDEF, we check Abcdef here
-                lower = val.Substring(0, 1).ToUpper() + val.Substring(1).ToLower();
+                variant = val.Substring(0, 1).ToUpper() + val.Substring(1).ToLower();
 
-                if (lower != val && this.currentSpellDictionary.DictionaryTable.TryGetValue(lower, out rules))
+                if (variant != val && this.currentSpellDictionary.DictionaryTable.TryGetValue(variant, out rules))
                 {
                     return rules;
                 }
@@ -1242,8 +1241,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 return new List<string>();
             }
 
-            string upper = word.ToUpper();
-            bool isUpperCase = upper == word ? true : false;
+            bool isUpperCase = word.ToUpper() == word;
 
             var headSuggestions = new List<string>();
 
@@ -1269,11 +1267,11 @@ namespace Syncfusion.EJ2.SpellChecker
                     break;
                 }
 
-                string sWord = headSuggestions[i].ToLower();
-                if (lowerSuggestions.IndexOf(sWord) < 0)
+                string lowerWord = headSuggestions[i].ToLower();
+                if (lowerSuggestions.IndexOf(lowerWord) < 0)
                 {
                     tailSuggestions.Add(headSuggestions[i]);
-                    lowerSuggestions.Add(sWord);
+                    lowerSuggestions.Add(lowerWord);
                 }
             }
 
@@ -1284,11 +1282,7 @@ namespace Syncfusion.EJ2.SpellChecker
 
             if ((tailSuggestions.Count > 0) & (isUpperCase))
             {
-                tailSuggestions = tailSuggestions.Select(s =>
-                       {
-                           s = s.ToUpper();
-                           return s;
-                       }).ToList();
+                tailSuggestions = tailSuggestions.Select(s => s.ToUpper()).ToList();
             }
 
             return tailSuggestions;
@@ -1315,29 +1309,29 @@ namespace Syncfusion.EJ2.SpellChecker
 
             minimumLength = Math.Max(word.Length - 4, 0);
             maximumLength = word.Length + 4;
-            var num5 = (from s in this.currentSpellDictionary.DictionaryTable where s.Key.Length >= minimumLength && s.Key.Length <= maximumLength select s)
+            var candidates = (from s in this.currentSpellDictionary.DictionaryTable where s.Key.Length >= minimumLength && s.Key.Length <= maximumLength select s)
                 .ToDictionary(s => s.Key, s => s.Value);
 
-            foreach (KeyValuePair<string, List<List<string>>> item2 in num5)
+            foreach (KeyValuePair<string, List<List<string>>> candidate in candidates)
             {
-                foreach (List<string> item3 in item2.Value)
+                foreach (List<string> rules in candidate.Value)
                 {
-                    string input = item2.Key.Substring(1);
-                    if (!char.IsUpper(item2.Key[0]) || !(item2.Key.Substring(1).ToLower() == input))
+                    string rest = candidate.Key.Substring(1);
+                    if (!char.IsUpper(candidate.Key[0]) || !(candidate.Key.Substring(1).ToLower() == rest))
                     {
-                        int weighted = NGramMethod(word, 3, item2.Key, NGramOption.LongerWorst | NGramOption.Lowering) + GetLeftStringIndex(word, item2.Key);
+                        int weighted = NGramMethod(word, 3, candidate.Key, NGramOption.LongerWorst | NGramOption.Lowering) + GetLeftStringIndex(word, candidate.Key);
                         if (weighted > guesses[index].Weighted)
                         {
                             guesses[index].Weighted = weighted;
-                            guesses[index].WordDetails = new Dictionary<string, List<string>>() { { item2.Key, item3 } };
+                            guesses[index].WordDetails = new Dictionary<string, List<string>>() { { candidate.Key, rules } };
 
-                            int data = weighted;
+                            int lowest = weighted;
                             for (int j = 0; j < guesses.Length; j++)
                             {
-                                if (guesses[j].Weighted < data)
+                                if (guesses[j].Weighted < lowest)
                                 {
                                     index = j;
-                                    data = guesses[j].Weighted;
+                                    lowest = guesses[j].Weighted;
                                 }
                             }
                         }
@@ -1345,59 +1339,59 @@ namespace Syncfusion.EJ2.SpellChecker
                 }
             }
 
-            int sum = 0;
+            int threshold = 0;
             var builder = new StringBuilder(word.Length);
-            for (int a = 1; a < 4; a++)
+            for (int start = 1; start < 4; start++)
             {
                 builder.Clear();
                 builder.Append(word);
 
-                int b = a;
-                while (b < builder.Length)
+                int position = start;
+                while (position < builder.Length)
                 {
-                    builder[b] = '*';
-                    b += 4;
+                    builder[position] = '*';
+                    position += 4;
                 }
 
-                sum += NGramMethod(word, word.Length, builder.ToString(), NGramOption.Mismatch | NGramOption.Lowering);
+                threshold += NGramMethod(word, word.Length, builder.ToString(), NGramOption.Mismatch | NGramOption.Lowering);
             }
 
-            sum = (sum / 3) - 1;
-            var data1 = new NGramWord[MAX_SUGGESTION_WEIGHTED * 2];
-            for (int i = 0; i < data1.Length; i++)
+            threshold = (threshold / 3) - 1;
+            var rankedWords = new NGramWord[MAX_SUGGESTION_WEIGHTED * 2];
+            for (int i = 0; i < rankedWords.Length; i++)
             {
-                data1[i] = new NGramWord(i);
+                rankedWords[i] = new NGramWord(i);
             }
 
-            index = data1.Length - 1;
+            index = rankedWords.Length - 1;
 
-            var dataArray = new WordGuess[MAX_SUGGESTION_WEIGHTED];
+            var wordGuesses = new WordGuess[MAX_SUGGESTION_WEIGHTED];
 
             for (int g = 0; g < guesses.Length; g++)
             {
                 Dictionary<string, List<string>> entry = guesses[g].WordDetails;
                 if (entry != null)
                 {
-                    int baseWord = this.ConstructBaseWord(dataArray, entry, word);
-                    for (int i = 0; i < baseWord; i++)
+                    int guessCount = this.ConstructBaseWord(wordGuesses, entry, word);
+                    for (int i = 0; i < guessCount; i++)
                     {
-                        WordGuess currentWordDetails = dataArray[i];
+                        WordGuess currentWordDetails = wordGuesses[i];
                         int weighted = NGramMethod(word, word.Length, currentWordDetails.Word, NGramOption.Mismatch | NGramOption.Lowering) + GetLeftStringIndex(word, currentWordDetails.Word);
-                        if (weighted > sum)
+                        if (weighted > threshold)
                         {
-                            if (weighted > data1[index].Weighted)
+                            if (weighted > rankedWords[index].Weighted)
                             {
-                                data1[index].Weighted = weighted;
-                                data1[index].Word = currentWordDetails.Word;
-                                data1[index].Origin = currentWordDetails.Origin;
+                                rankedWords[index].Weighted = weighted;
+                                rankedWords[index].Word = currentWordDetails.Word;
+                                rankedWords[index].Origin = currentWordDetails.Origin;
 
-                                int data = weighted;
-                                for (int x = 0; x < data1.Length; x++)
+                                int lowest = weighted;
+                                for (int x = 0; x < rankedWords.Length; x++)
                                 {
-                                    if (data1[x].Weighted < data)
+                                    if (rankedWords[x].Weighted < lowest)
                                     {
                                         index = x;
-                                        data = data1[x].Weighted;
+                                        lowest = rankedWords[x].Weighted;
                                     }
                                 }
                             }
@@ -1411,79 +1405,79 @@ namespace Syncfusion.EJ2.SpellChecker
                             currentWordDetails.Clear();
                         }
 
-                        dataArray[i] = currentWordDetails;
+                        wordGuesses[i] = currentWordDetails;
                     }
                 }
             }
 
-            dataArray = null;
-            Array.Sort(data1, (a, b) => b.Weighted.CompareTo(a.Weighted));
+            wordGuesses = null;
+            Array.Sort(rankedWords, (a, b) => b.Weighted.CompareTo(a.Weighted));
             bool isCommon = false;
-            for (int i = 0; i < data1.Length; i++)
+            for (int i = 0; i < rankedWords.Length; i++)
             {
-                if (data1[i].Word != null)
+                if (rankedWords[i].Word != null)
                 {
-                    string name = data1[i].Word.ToLower();
-                    int length = data1[i].Word.Length;
-                    int commonSubSequenceLength = GetCommonSubSequenceLength(word, name);
+                    string lowerCandidate = rankedWords[i].Word.ToLower();
+                    int length = rankedWords[i].Word.Length;
+                    int commonSubSequenceLength = GetCommonSubSequenceLength(word, lowerCandidate);
 
                     if (word.Length == length && word.Length == commonSubSequenceLength)
                     {
-                        data1[i].Weighted += 2000;
+                        rankedWords[i].Weighted += 2000;
                         break;
                     }
 
-                    int value = NGramMethod(word, 2, name, NGramOption.Mismatch | NGramOption.Lowering | NGramOption.Weighted) + NGramMethod(name, 2, word, NGramOption.Mismatch | NGramOption.Lowering | NGramOption.Weighted);
+                    int biGramScore = NGramMethod(word, 2, lowerCandidate, NGramOption.Mismatch | NGramOption.Lowering | NGramOption.Weighted) + NGramMethod(lowerCandidate, 2, word, NGramOption.Mismatch | NGramOption.Lowering | NGramOption.Weighted);
 
-                    data1[i].Weighted = (((((((2 * commonSubSequenceLength) - Math.Abs(word.Length - length)) + GetLeftStringIndex(word, name)) + (GetCommonCharacterPositions(word, name, ref isCommon) != 0 ? 1 : 0)) + (isCommon ? 10 : 0)) + NGramMethod(word, 4, name, NGramOption.Mismatch | NGramOption.Lowering)) + value) + ((value < ((word.Length + length) * 1D)) ? -1000 : 0);
+                    rankedWords[i].Weighted = (((((((2 * commonSubSequenceLength) - Math.Abs(word.Length - length)) + GetLeftStringIndex(word, lowerCandidate)) + (GetCommonCharacterPositions(word, lowerCandidate, ref isCommon) != 0 ? 1 : 0)) + (isCommon ? 10 : 0)) + NGramMethod(word, 4, lowerCandidate, NGramOption.Mismatch | NGramOption.Lowering)) + biGramScore) + ((biGramScore < ((word.Length + length) * 1D)) ? -1000 : 0);
                 }
             }
 
-            Array.Sort(data1, (a, b) => b.Weighted.CompareTo(a.Weighted));
+            Array.Sort(rankedWords, (a, b) => b.Weighted.CompareTo(a.Weighted));
             int count = suggestions.Count;
-            int num11 = Math.Min(15, count + 4);
-            bool flag4 = false;
-            for (int i = 0; i < data1.Length; i++)
+            int maxSuggestions = Math.Min(15, count + 4);
+            bool onlyStrongMatches = false;
+            for (int i = 0; i < rankedWords.Length; i++)
             {
-                if (data1[i].Word != null)
+                if (rankedWords[i].Word != null)
                 {
-                    if (suggestions.Count < num11)
+                    if (suggestions.Count < maxSuggestions)
                     {
-                        if ((!flag4) || (data1[i].Weighted > 1000))
+                        if ((!onlyStrongMatches) || (rankedWords[i].Weighted > 1000))
                         {
-                            if (data1[i].Weighted > 1000)
+                            if (rankedWords[i].Weighted > 1000)
                             {
-                                flag4 = true;
+                                onlyStrongMatches = true;
                             }
-                            else if (data1[i].Weighted < -100)
+                            else if (rankedWords[i].Weighted < -100)
                             {
-                                flag4 = true;
+                                onlyStrongMatches = true;
                                 if (suggestions.Count > count)
                                 {
-                                    data1[i].Clear();
+                                    rankedWords[i].Clear();
                                     continue;
                                 }
                             }
 
-                            bool flag5 = true;
+                            bool accepted = true;
                             for (int m = 0; m < suggestions.Count; m++)
                             {
                                 int counter = -1;
-                                if ((data1[i].Origin == null && data1[i].Word.Contains(suggestions[m])) || ((data1[i].Origin != null && data1[i].Origin.Contains(suggestions[m])) || !this.CheckSuggWord(data1[i].Word, ref counter)))
+                                if ((rankedWords[i].Origin == null && rankedWords[i].Word.Contains(suggestions[m])) || ((rankedWords[i].Origin != null && rankedWords[i].Origin.Contains(suggestions[m])) || !this.CheckSuggWord(rankedWords[i].Word, ref counter)))
                                 {
-                                    flag5 = false;
+                                    accepted = false;
                                     break;
                                 }
                             }
 
-                            if (flag5 && data1[i].Origin == null)
+                            if (accepted && rankedWords[i].Origin == null)
                             {
-                                suggestions.Add(data1[i].Word);
+                                suggestions.Add(rankedWords[i].Word);
                             }
                         }
                     }
 
-                    data1[i].Clear();
+                    rankedWords[i].Clear();
                 }
             }
         }
@@ -1491,53 +1485,53 @@ namespace Syncfusion.EJ2.SpellChecker
         // one term extended suggestion using suffixes and prefixes
         private int ConstructBaseWord(WordGuess[] suggestions, Dictionary<string, List<string>> entry, string badWord)
         {
-            int num = 0;
-            List<string> list = entry.Values.ElementAt(0);
-            string text = entry.Keys.ElementAt(0);
-            if (num < suggestions.Length && !(currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && list.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) && !(currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && list.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"])))
+            int count = 0;
+            List<string> rules = entry.Values.ElementAt(0);
+            string root = entry.Keys.ElementAt(0);
+            if (count < suggestions.Length && !(currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && rules.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) && !(currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && rules.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"])))
             {
-                suggestions[num].Word = text;
-                if (suggestions[num].Word == null)
+                suggestions[count].Word = root;
+                if (suggestions[count].Word == null)
                 {
                     return 0;
                 }
 
-                suggestions[num].Allow = false;
-                suggestions[num].Origin = null;
-                num++;
+                suggestions[count].Allow = false;
+                suggestions[count].Origin = null;
+                count++;
             }
 
-            int num2;
+            int suffixedCount;
             if (currentSpellDictionary.Suffixes != null)
             {
-                List<Dictionary<string, Rule>> list2 = new List<Dictionary<string, Rule>>();
-                foreach (string item2 in list)
+                List<Dictionary<string, Rule>> suffixRules = new List<Dictionary<string, Rule>>();
+                foreach (string affixFlag in rules)
                 {
-                    if (currentSpellDictionary.Suffixes.ContainsKey(item2))
+                    if (currentSpellDictionary.Suffixes.ContainsKey(affixFlag))
                     {
-                        Rule value = currentSpellDictionary.Suffixes[item2];
-                        list2.Add(new Dictionary<string, Rule>() { { item2, value } });
+                        Rule rule = currentSpellDictionary.Suffixes[affixFlag];
+                        suffixRules.Add(new Dictionary<string, Rule>() { { affixFlag, rule } });
                     }
                 }
 
-                for (int i = 0; i < list2.Count; i++)
+                for (int i = 0; i < suffixRules.Count; i++)
                 {
-                    KeyValuePair<string, Rule> keyValuePair = list2[i].ElementAt(0);
-                    for (int j = 0; j < keyValuePair.Value.Entries.Count; j++)
+                    KeyValuePair<string, Rule> suffix = suffixRules[i].ElementAt(0);
+                    for (int j = 0; j < suffix.Value.Entries.Count; j++)
                     {
-                        Entry entry2 = keyValuePair.Value.Entries[j];
-                        string value2 = SpellCheckDictionary.Reversed(entry2.Add);
-                        if (string.IsNullOrEmpty(value2) || (badWord.Length > value2.Length && badWord.Substring(badWord.Length - value2.Length).Equals(entry2.Add, StringComparison.Ordinal)))
+                        Entry suffixEntry = suffix.Value.Entries[j];
+                        string reversedAdd = SpellCheckDictionary.Reversed(suffixEntry.Add);
+                        if (string.IsNullOrEmpty(reversedAdd) || (badWord.Length > reversedAdd.Length && badWord.Substring(badWord.Length - reversedAdd.Length).Equals(suffixEntry.Add, StringComparison.Ordinal)))
                         {
-                            if (entry2.ContinuousClass == null || !((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && entry2.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && entry2.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"]))))
+                            if (suffixEntry.ContinuationClasses == null || !((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && suffixEntry.ContinuationClasses.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && suffixEntry.ContinuationClasses.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"]))))
                             {
-                                string text2 = SuffixAdd(entry2, text);
-                                if (text2.Length != 0 && num < suggestions.Length)
+                                string suffixed = SuffixAdd(suffixEntry, root);
+                                if (suffixed.Length != 0 && count < suggestions.Length)
                                 {
-                                    suggestions[num].Word = text2;
-                                    suggestions[num].Allow = keyValuePair.Value.Combineable;
-                                    suggestions[num].Origin = null;
-                                    num++;
+                                    suggestions[count].Word = suffixed;
+                                    suggestions[count].Allow = suffix.Value.Combineable;
+                                    suggestions[count].Origin = null;
+                                    count++;
                                 }
                             }
                         }
@@ -1545,38 +1539,38 @@ namespace Syncfusion.EJ2.SpellChecker
                 }
             }
 
-            num2 = num;
+            suffixedCount = count;
             if (currentSpellDictionary.Prefixes != null)
             {
-                for (int k = 1; k < num2; k++)
+                for (int k = 1; k < suffixedCount; k++)
                 {
                     if (suggestions[k].Allow)
                     {
-                        Dictionary<string, Rule> dictionary = new Dictionary<string, Rule>();
-                        foreach (string item3 in list)
+                        Dictionary<string, Rule> prefixRules = new Dictionary<string, Rule>();
+                        foreach (string affixFlag in rules)
                         {
-                            if (currentSpellDictionary.Prefixes.ContainsKey(item3))
+                            if (currentSpellDictionary.Prefixes.ContainsKey(affixFlag))
                             {
-                                Rule value3 = currentSpellDictionary.Prefixes[item3];
-                                if (!dictionary.ContainsKey(item3))
+                                Rule rule = currentSpellDictionary.Prefixes[affixFlag];
+                                if (!prefixRules.ContainsKey(affixFlag))
                                 {
-                                    dictionary.Add(item3, value3);
+                                    prefixRules.Add(affixFlag, rule);
                                 }
                             }
                         }
 
-                        foreach (KeyValuePair<string, Rule> item4 in dictionary)
+                        foreach (KeyValuePair<string, Rule> prefix in prefixRules)
                         {
-                            foreach (Entry entry3 in item4.Value.Entries)
+                            foreach (Entry prefixEntry in prefix.Value.Entries)
                             {
-                                if (item4.Value.Combineable && (entry3.Add.Length == 0 || (badWord.Length > entry3.Add.Length && badWord.StartsWith(entry3.Add, StringComparison.Ordinal))))
+                                if (prefix.Value.Combineable && (prefixEntry.Add.Length == 0 || (badWord.Length > prefixEntry.Add.Length && badWord.StartsWith(prefixEntry.Add, StringComparison.Ordinal))))
                                 {
-                                    string text3 = PrefixAdd(entry3, suggestions[k].Word);
-                                    if (text3.Length != 0 && num < suggestions.Length)
+                                    string prefixed = PrefixAdd(prefixEntry, suggestions[k].Word);
+                                    if (prefixed.Length != 0 && count < suggestions.Length)
                                     {
-                                        suggestions[num].Word = text3;
-                                        suggestions[num].Allow = item4.Value.Combineable;
-                                        suggestions[num].Origin = null;
+                                        suggestions[count].Word = prefixed;
+                                        suggestions[count].Allow = prefix.Value.Combineable;
+                                        suggestions[count].Origin = null;
                                     }
                                 }
                             }
@@ -1587,33 +1581,33 @@ namespace Syncfusion.EJ2.SpellChecker
 
             if (currentSpellDictionary.Prefixes != null)
             {
-                List<Dictionary<string, Rule>> list3 = new List<Dictionary<string, Rule>>();
-                foreach (string item5 in list)
+                List<Dictionary<string, Rule>> prefixRules = new List<Dictionary<string, Rule>>();
+                foreach (string affixFlag in rules)
                 {
-                    if (currentSpellDictionary.Prefixes.ContainsKey(item5))
+                    if (currentSpellDictionary.Prefixes.ContainsKey(affixFlag))
                     {
-                        Rule value4 = currentSpellDictionary.Prefixes[item5];
-                        list3.Add(new Dictionary<string, Rule>() { { item5, value4 } });
+                        Rule rule = currentSpellDictionary.Prefixes[affixFlag];
+                        prefixRules.Add(new Dictionary<string, Rule>() { { affixFlag, rule } });
                     }
                 }
 
-                foreach (Dictionary<string, Rule> item6 in list3)
+                foreach (Dictionary<string, Rule> prefixRule in prefixRules)
                 {
-                    KeyValuePair<string, Rule> keyValuePair2 = item6.ElementAt(0);
-                    foreach (Entry entry4 in keyValuePair2.Value.Entries)
+                    KeyValuePair<string, Rule> prefix = prefixRule.ElementAt(0);
+                    foreach (Entry prefixEntry in prefix.Value.Entries)
                     {
-                        string remove = entry4.Add;
-                        if (remove.Length == 0 || (badWord.Length > remove.Length && badWord.StartsWith(remove, StringComparison.Ordinal)))
+                        string prefixAdd = prefixEntry.Add;
+                        if (prefixAdd.Length == 0 || (badWord.Length > prefixAdd.Length && badWord.StartsWith(prefixAdd, StringComparison.Ordinal)))
                         {
-                            if (entry4.ContinuousClass == null || (entry4.ContinuousClass != null && !((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && entry4.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && entry4.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"])))))
+                            if (prefixEntry.ContinuationClasses == null || (prefixEntry.ContinuationClasses != null && !((currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && prefixEntry.ContinuationClasses.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])) || (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && prefixEntry.ContinuationClasses.Contains(currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"])))))
                             {
-                                string text4 = PrefixAdd(entry4, text);
-                                if (text4.Length != 0 && num < suggestions.Length)
+                                string prefixed = PrefixAdd(prefixEntry, root);
+                                if (prefixed.Length != 0 && count < suggestions.Length)
                                 {
-                                    suggestions[num].Word = text4;
-                                    suggestions[num].Allow = keyValuePair2.Value.Combineable;
-                                    suggestions[num].Origin = null;
-                                    num++;
+                                    suggestions[count].Word = prefixed;
+                                    suggestions[count].Allow = prefix.Value.Combineable;
+                                    suggestions[count].Origin = null;
+                                    count++;
                                 }
                             }
                         }
@@ -1621,7 +1615,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 }
             }
 
-            return num;
+            return count;
         }
 
         // Suggestion End
@@ -1645,7 +1639,7 @@ namespace Syncfusion.EJ2.SpellChecker
             }
             else if (checkSpelling)
             {
-                this.hasSpellingError = !(ignoreUppercase == true && data.All(chars => char.IsUpper(chars) || !char.IsLetterOrDigit(chars))) && !(string.IsNullOrEmpty(userName) ? this.CheckSpelling(data) : this.CheckSpellingWithUserDictionary(data, userName));
+                this.hasSpellingError = !(ignoreUppercase == true && data.All(character => char.IsUpper(character) || !char.IsLetterOrDigit(character))) && !(string.IsNullOrEmpty(userName) ? this.CheckSpelling(data) : this.CheckSpellingWithUserDictionary(data, userName));
             }
 
             if (checkSuggestion && ((checkSpelling && this.hasSpellingError) || !checkSpelling))
@@ -1738,10 +1732,10 @@ namespace Syncfusion.EJ2.SpellChecker
                 int lastIndex = formattedString.Length - 1;
                 if ((hyphenIndex > 0) && (hyphenIndex < lastIndex))
                 {
-                    int num2 = formattedString.IndexOf(hyphen, hyphenIndex + 1);
-                    if ((num2 > 0) && (num2 < lastIndex))
+                    int nextHyphenIndex = formattedString.IndexOf(hyphen, hyphenIndex + 1);
+                    if ((nextHyphenIndex > 0) && (nextHyphenIndex < lastIndex))
                     {
-                        hyphenIndex = num2;
+                        hyphenIndex = nextHyphenIndex;
                     }
 
                     if (!this.CheckCombinedWord(formattedString.Substring(hyphenIndex + 1)))
@@ -1794,8 +1788,7 @@ namespace Syncfusion.EJ2.SpellChecker
                     string replaceWith = item.Value;
                     if (word.Contains(actual))
                     {
-                        string formatWord = word;
-                        formatWord = formatWord.Replace(actual, replaceWith);
+                        string formatWord = word.Replace(actual, replaceWith);
                         if (this.CheckSpelling(formatWord))
                         {
                             return word;
@@ -1910,21 +1903,21 @@ namespace Syncfusion.EJ2.SpellChecker
                 }
             }
 
-            foreach (Dictionary<string, Entry> entry in preCondition)
+            foreach (Dictionary<string, Entry> condition in preCondition)
             {
-                string key = entry.Keys.ElementAt(0);
-                Entry value1 = entry.Values.ElementAt(0);
+                string key = condition.Keys.ElementAt(0);
+                Entry prefixEntry = condition.Values.ElementAt(0);
                 if (currentSpellDictionary.Flag.RuleTypes.ContainsKey("ONLYINCOMPOUND") && currentSpellDictionary.Flag.RuleTypes.ContainsKey("COMPOUNDPERMITFLAG"))
                 {
                     string onlyincompoundValue = currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"];
                     string compoundpermitValue = currentSpellDictionary.Flag.RuleTypes["COMPOUNDPERMITFLAG"];
-                    if (value1.ContinuousClass != null && (value1.ContinuousClass.Contains(onlyincompoundValue) || !value1.ContinuousClass.Contains(compoundpermitValue)))
+                    if (prefixEntry.ContinuationClasses != null && (prefixEntry.ContinuationClasses.Contains(onlyincompoundValue) || !prefixEntry.ContinuationClasses.Contains(compoundpermitValue)))
                     {
                         continue;
                     }
                 }
 
-                Dictionary<string, List<string>> wordPrefix = this.TestWordPrefix(key, value1, word);
+                Dictionary<string, List<string>> wordPrefix = this.TestWordPrefix(key, prefixEntry, word);
                 if (wordPrefix != null)
                 {
                     return wordPrefix;
@@ -1938,36 +1931,36 @@ namespace Syncfusion.EJ2.SpellChecker
         {
             if (word.Length - entry.Add.Length > 0)
             {
-                string val;
+                string stem;
                 string remove = entry.Remove == null ? string.Empty : entry.Remove.ToString();
                 string extension = word.Substring(entry.Add.Length);
                 if (string.IsNullOrEmpty(remove))
                 {
-                    val = extension;
+                    stem = extension;
                 }
                 else if (string.IsNullOrEmpty(extension))
                 {
-                    val = remove;
+                    stem = remove;
                 }
                 else
                 {
-                    val = remove + extension;
+                    stem = remove + extension;
                 }
 
-                if (CheckCondition(entry.Match, val))
+                if (CheckCondition(entry.Match, stem))
                 {
-                    foreach (List<string> rule in this.FindRuleFromDictionary(val))
+                    foreach (List<string> rule in this.FindRuleFromDictionary(stem))
                     {
                         if (rule.Contains(prefixFlag))
                         {
-                            if (entry.ContinuousClass == null || (entry.ContinuousClass != null && currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])))
+                            if (entry.ContinuationClasses == null || (entry.ContinuationClasses != null && currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry.ContinuationClasses.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])))
                             {
-                                return new Dictionary<string, List<string>>() { { val, rule } };
+                                return new Dictionary<string, List<string>>() { { stem, rule } };
                             }
                         }
                     }
 
-                    Dictionary<string, List<string>> suffix = this.TestSuffix(val, prefixFlag, entry, true);
+                    Dictionary<string, List<string>> suffix = this.TestSuffix(stem, prefixFlag, entry, true);
                     if (suffix != null)
                     {
                         return suffix;
@@ -1988,12 +1981,12 @@ namespace Syncfusion.EJ2.SpellChecker
                 checkCompoundFlag = currentSpellDictionary.Flag.RuleTypes["ONLYINCOMPOUND"];
             }
 
-            if (prefixEntry != null && prefixEntry.ContinuousClass != null && currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX"))
+            if (prefixEntry != null && prefixEntry.ContinuationClasses != null && currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX"))
             {
                 string needAffix = currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"];
-                nextAffix = !prefixEntry.ContinuousClass.Contains(needAffix);
+                nextAffix = !prefixEntry.ContinuationClasses.Contains(needAffix);
             }
-            else if (prefixEntry != null && prefixEntry.ContinuousClass == null)
+            else if (prefixEntry != null && prefixEntry.ContinuationClasses == null)
             {
                 nextAffix = true;
             }
@@ -2030,7 +2023,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 string key = suffix.Keys.ElementAt(0);
                 Entry entry = suffix.Values.ElementAt(0);
 
-                if (((!isCrossProduct && prefixEntry == null) || nextAffix) || (entry.ContinuousClass != null && currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry.ContinuousClass.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])))
+                if (((!isCrossProduct && prefixEntry == null) || nextAffix) || (entry.ContinuationClasses != null && currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && !entry.ContinuationClasses.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"])))
                 {
                     spellCheckDescription = this.TestWordSuffix(key, entry, word, prefixFlag, prefixEntry, checkCompoundFlag, isCrossProduct);
 
@@ -2056,12 +2049,11 @@ namespace Syncfusion.EJ2.SpellChecker
                 string extractWord = word.Substring(0, wordLength) + remove.ToString().Replace("$", string.Empty);
                 if (pattern.IsMatch(extractWord))
                 {
-                    string key = affixKey;
                     foreach (List<string> rule in this.FindRuleFromDictionary(extractWord))
                     {
-                        if (rule.Contains(key) || (prefixEntry != null && prefixEntry.ContinuousClass != null && prefixEntry.ContinuousClass.Contains(key)))
+                        if (rule.Contains(affixKey) || (prefixEntry != null && prefixEntry.ContinuationClasses != null && prefixEntry.ContinuationClasses.Contains(affixKey)))
                         {
-                            if (!isCrossProduct || (prefixEntry != null && (rule.Contains(prefixFlag) || (entry.ContinuousClass != null && entry.ContinuousClass.Contains(prefixFlag)))))
+                            if (!isCrossProduct || (prefixEntry != null && (rule.Contains(prefixFlag) || (entry.ContinuationClasses != null && entry.ContinuationClasses.Contains(prefixFlag)))))
                             {
                                 if (!rule.Contains(checkCompoundFlag))
                                 {
@@ -2092,20 +2084,20 @@ namespace Syncfusion.EJ2.SpellChecker
             for (int i = word.Length - 1; i >= 0; i--)
             {
                 string str;
-                int num2 = word.Length - 1;
+                int lastIndex = word.Length - 1;
                 if (i == 0)
                 {
                     str = word.Substring(1);
                 }
-                else if (i == num2)
+                else if (i == lastIndex)
                 {
-                    str = word.Substring(0, num2);
+                    str = word.Substring(0, lastIndex);
                 }
                 else
                 {
-                    StringBuilder builder = new StringBuilder(num2);
+                    StringBuilder builder = new StringBuilder(lastIndex);
                     builder.Append(word, 0, i);
-                    builder.Append(word, i + 1, num2 - i);
+                    builder.Append(word, i + 1, lastIndex - i);
                     str = builder.ToString();
                 }
 
@@ -2129,24 +2121,24 @@ namespace Syncfusion.EJ2.SpellChecker
                     sb[i] = ch;
                 }
 
-                int num3 = layout.IndexOf(ch);
-                while (num3 >= 0)
+                int keyIndex = layout.IndexOf(ch);
+                while (keyIndex >= 0)
                 {
-                    int index = num3 - 1;
+                    int index = keyIndex - 1;
                     if ((index >= 0) && (layout[index] != '|'))
                     {
                         sb[i] = layout[index];
                         this.TestSuggestions(suggestions, sb.ToString(), ref counter);
                     }
 
-                    index = num3 + 1;
+                    index = keyIndex + 1;
                     if ((index < layout.Length) && (layout[index] != '|'))
                     {
                         sb[i] = layout[index];
                         this.TestSuggestions(suggestions, sb.ToString(), ref counter);
                     }
 
-                    num3 = layout.IndexOf(ch, index);
+                    keyIndex = layout.IndexOf(ch, index);
                 }
 
                 sb[i] = ch;
@@ -2161,19 +2153,19 @@ namespace Syncfusion.EJ2.SpellChecker
             for (int i = 0; i < sb.Length; i++)
             {
                 char ch = sb[i];
-                int num2 = Math.Min(sb.Length, i + MaxDistance + 1);
-                int num3 = i - 1;
-                int num4 = i + 1;
+                int end = Math.Min(sb.Length, i + MaxDistance + 1);
+                int previous = i - 1;
+                int next = i + 1;
 
-                for (int index = Math.Max(0, i - MaxDistance); index < num2; index++)
+                for (int index = Math.Max(0, i - MaxDistance); index < end; index++)
                 {
-                    if ((index < num3) || (index > num4))
+                    if ((index < previous) || (index > next))
                     {
-                        char ch2 = sb[index];
+                        char other = sb[index];
                         sb[index] = ch;
-                        sb[i] = ch2;
+                        sb[i] = other;
                         this.TestSuggestions(suggestions, sb.ToString(), ref counter);
-                        sb[index] = ch2;
+                        sb[index] = other;
                         sb[i] = ch;
                     }
                 }
@@ -2246,13 +2238,13 @@ namespace Syncfusion.EJ2.SpellChecker
 
             for (int i = sb.Length - 1, j = 0; j < i; j++)
             {
-                int num3 = j + 1;
+                int next = j + 1;
                 char ch = sb[j];
-                sb[j] = sb[num3];
-                sb[num3] = ch;
+                sb[j] = sb[next];
+                sb[next] = ch;
 
                 this.TestSuggestions(suggestions, sb.ToString(), ref counter);
-                sb[num3] = sb[j];
+                sb[next] = sb[j];
                 sb[j] = ch;
             }
 
@@ -2276,7 +2268,7 @@ namespace Syncfusion.EJ2.SpellChecker
 
         private void CheckTwoWords(List<string> suggestions, string word)
         {
-            bool hasSpellingError = false;
+            bool foundSpacedWord = false;
 
             if (string.IsNullOrEmpty(word) || word.Length < 3)
             {
@@ -2285,26 +2277,26 @@ namespace Syncfusion.EJ2.SpellChecker
 
             for (int i = 1; i < word.Length; i++)
             {
-                string firstWord = word.Substring(0, i) + " " + word.Substring(i);
-                if (this.CheckWord(firstWord) != null)
+                string spacedWord = word.Substring(0, i) + " " + word.Substring(i);
+                if (this.CheckWord(spacedWord) != null)
                 {
-                    if (!hasSpellingError)
+                    if (!foundSpacedWord)
                     {
-                        hasSpellingError = true;
+                        foundSpacedWord = true;
                     }
 
-                    suggestions.Insert(0, firstWord);
+                    suggestions.Insert(0, spacedWord);
                 }
 
-                if (!hasSpellingError)
+                if (!foundSpacedWord)
                 {
-                    string secondString = word.Substring(0, i);
-                    string secondWord = word.Substring(i);
-                    if (this.CheckWord(secondString) != null && this.CheckWord(secondWord) != null)
+                    string firstPart = word.Substring(0, i);
+                    string secondPart = word.Substring(i);
+                    if (this.CheckWord(firstPart) != null && this.CheckWord(secondPart) != null)
                     {
-                        if (!suggestions.Contains(secondString + ' ' + secondWord))
+                        if (!suggestions.Contains(firstPart + ' ' + secondPart))
                         {
-                            suggestions.Add(secondString + ' ' + secondWord);
+                            suggestions.Add(firstPart + ' ' + secondPart);
                         }
                     }
                 }
@@ -2321,24 +2313,24 @@ namespace Syncfusion.EJ2.SpellChecker
 
             for (int i = 0; i < currentSpellDictionary.ReplacementTable.Count; i++)
             {
-                List<string> list = currentSpellDictionary.ReplacementTable[i];
-                if (!string.IsNullOrEmpty(list[0]))
+                List<string> replacement = currentSpellDictionary.ReplacementTable[i];
+                if (!string.IsNullOrEmpty(replacement[0]))
                 {
-                    int num2 = word.IndexOf(list[0], StringComparison.Ordinal);
-                    while (num2 >= 0)
+                    int position = word.IndexOf(replacement[0], StringComparison.Ordinal);
+                    while (position >= 0)
                     {
-                        if (!string.IsNullOrEmpty(list[1]))
+                        if (!string.IsNullOrEmpty(replacement[1]))
                         {
-                            int num3 = num2 + list[0].Length;
-                            int num4 = word.Length - num3;
-                            StringBuilder builder = new StringBuilder(num2 + list[1].Length + num4);
-                            builder.Append(word, 0, num2);
-                            builder.Append(list[1]);
-                            builder.Append(word, num3, num4);
+                            int after = position + replacement[0].Length;
+                            int tailLength = word.Length - after;
+                            StringBuilder builder = new StringBuilder(position + replacement[1].Length + tailLength);
+                            builder.Append(word, 0, position);
+                            builder.Append(replacement[1]);
+                            builder.Append(word, after, tailLength);
                             this.TestSuggestions(suggestions, builder.ToString(), ref counter);
                         }
 
-                        num2 = word.IndexOf(list[0], num2 + 1, StringComparison.Ordinal);
+                        position = word.IndexOf(replacement[0], position + 1, StringComparison.Ordinal);
                     }
                 }
             }

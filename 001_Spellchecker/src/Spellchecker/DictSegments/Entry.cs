@@ -9,7 +9,7 @@ namespace Syncfusion.EJ2.SpellChecker
             Remove = null;
             Match = null;
             Add = null;
-            ContinuousClass = null;
+            ContinuationClasses = null;
         }
 
 #region Internal Properties
@@ -19,7 +19,7 @@ namespace Syncfusion.EJ2.SpellChecker
 
         internal string Add { get; set; }
 
-        internal string[] ContinuousClass { get; set; }
+        internal string[] ContinuationClasses { get; set; }
 #endregion
     }
 }

@@ -154,10 +154,10 @@ namespace Syncfusion.EJ2.SpellChecker
             }
 
             StringBuilder result = new StringBuilder();
-            var lastLength = text.Length - 1;
+            var lastIndex = text.Length - 1;
             for (int i = 0; i < text.Length; i++)
             {
-                result.Append(text[lastLength - i]);
+                result.Append(text[lastIndex - i]);
             }
 
             return result.ToString();
@@ -268,11 +268,11 @@ namespace Syncfusion.EJ2.SpellChecker
 
         private static Dictionary<char, Dictionary<string, Rule>> GetAffixIndexedByKey(Dictionary<string, Rule> affixes, bool isForSuffix)
         {
-            Dictionary<char, Dictionary<string, Rule>> dicForAffixesIndexeByKey = new Dictionary<char, Dictionary<string, Rule>>();
+            Dictionary<char, Dictionary<string, Rule>> affixesIndexedByKey = new Dictionary<char, Dictionary<string, Rule>>();
 
-            foreach (KeyValuePair<string, Rule> kvSuffixies in affixes)
+            foreach (KeyValuePair<string, Rule> affix in affixes)
             {
-                List<Entry> entries = kvSuffixies.Value.Entries;
+                List<Entry> entries = affix.Value.Entries;
                 for (int i = 0; i < entries.Count; i++)
                 {
                     Entry item = entries[i];
@@ -287,28 +287,28 @@ namespace Syncfusion.EJ2.SpellChecker
                         key = string.IsNullOrEmpty(item.Add) ? ' ' : item.Add[0];
                     }
 
-                    Dictionary<string, Rule> dicKeyItem;
-                    if (!dicForAffixesIndexeByKey.TryGetValue(key, out dicKeyItem))
+                    Dictionary<string, Rule> rulesForKey;
+                    if (!affixesIndexedByKey.TryGetValue(key, out rulesForKey))
                     {
-                        Rule ruleItem = new Rule() { Combineable = kvSuffixies.Value.Combineable, Type = kvSuffixies.Value.Type, Entries = new List<Entry>() };
-                        dicKeyItem = new Dictionary<string, Rule>() { { kvSuffixies.Key, ruleItem } };
+                        Rule ruleItem = new Rule() { Combineable = affix.Value.Combineable, Type = affix.Value.Type, Entries = new List<Entry>() };
+                        rulesForKey = new Dictionary<string, Rule>() { { affix.Key, ruleItem } };
                         ruleItem.Entries.Add(item);
-                        dicForAffixesIndexeByKey.Add(key, dicKeyItem);
+                        affixesIndexedByKey.Add(key, rulesForKey);
                     }
-                    else if (dicKeyItem.ContainsKey(kvSuffixies.Key))
+                    else if (rulesForKey.ContainsKey(affix.Key))
                     {
-                        dicKeyItem[kvSuffixies.Key].Entries.Add(item);
+                        rulesForKey[affix.Key].Entries.Add(item);
                     }
                     else
                     {
-                        Rule ruleItem = new Rule() { Combineable = kvSuffixies.Value.Combineable, Type = kvSuffixies.Value.Type, Entries = new List<Entry>() };
+                        Rule ruleItem = new Rule() { Combineable = affix.Value.Combineable, Type = affix.Value.Type, Entries = new List<Entry>() };
                         ruleItem.Entries.Add(item);
-                        dicKeyItem.Add(kvSuffixies.Key, ruleItem);
+                        rulesForKey.Add(affix.Key, ruleItem);
                     }
                 }
             }
 
-            return dicForAffixesIndexeByKey;
+            return affixesIndexedByKey;
         }
 
         private static string RemoveDictionaryComments(string data)
@@ -318,7 +318,7 @@ namespace Syncfusion.EJ2.SpellChecker
 
         private static List<string> ConvertCharToStringArray(char[] array)
         {
-            List<string> listRuleActual = new List<string>();
+            List<string> flags = new List<string>();
             for (int i = 0; i < array.Length; i++)
             {
                 if (array[i] == '\t')
@@ -326,10 +326,10 @@ namespace Syncfusion.EJ2.SpellChecker
                     break;
                 }
 
-                listRuleActual.Add(array[i].ToString());
+                flags.Add(array[i].ToString());
             }
 
-            return listRuleActual;
+            return flags;
         }
 
         private void Initialize(DictionaryData item)
@@ -569,7 +569,7 @@ namespace Syncfusion.EJ2.SpellChecker
                         entry.Add = charactersToAdd;
                         if (continuationClasses.Length != 0)
                         {
-                            entry.ContinuousClass = continuationClasses;
+                            entry.ContinuationClasses = continuationClasses;
                         }
 
                         try
@@ -644,8 +644,8 @@ namespace Syncfusion.EJ2.SpellChecker
                 }
                 else if (type == "REP")
                 {
-                    int numEntries = i + Convert.ToInt32(parts[1],10);
-                    while (++i <= numEntries)
+                    int lastEntry = i + Convert.ToInt32(parts[1],10);
+                    while (++i <= lastEntry)
                     {
                         string[] lineParts = Regex.Split(lines[i], @"\s+");
                         ReplacementTable.Add(new List<string>() { lineParts[1], lineParts[2] });
@@ -682,18 +682,18 @@ namespace Syncfusion.EJ2.SpellChecker
                 }
                 else if (type == "MAP")
                 {
-                    int numEntries = i + Convert.ToInt32(parts[1],10);
-                    while (++i <= numEntries)
+                    int lastEntry = i + Convert.ToInt32(parts[1],10);
+                    while (++i <= lastEntry)
                     {
                         string[] ruleValue = Regex.Split(lines[i], @"\s+");
-                        List<string> tryValue = new List<string>();
+                        List<string> mapCharacters = new List<string>();
 
                         for (int t = 0; t < ruleValue[1].Length; t++)
                         {
-                            tryValue.Add(ruleValue[1][t].ToString());
+                            mapCharacters.Add(ruleValue[1][t].ToString());
                         }
 
-                        MapCharacter.Add(tryValue);
+                        MapCharacter.Add(mapCharacters);
                     }
 
                     i--;
