@@ -1429,7 +1429,7 @@ namespace Syncfusion.EJ2.SpellChecker
 
                     int biGramScore = NGramMethod(word, 2, lowerCandidate, NGramOption.Mismatch | NGramOption.Lowering | NGramOption.Weighted) + NGramMethod(lowerCandidate, 2, word, NGramOption.Mismatch | NGramOption.Lowering | NGramOption.Weighted);
 
-                    rankedWords[i].Weighted = (((((((2 * commonSubSequenceLength) - Math.Abs(word.Length - length)) + GetLeftStringIndex(word, lowerCandidate)) + (GetCommonCharacterPositions(word, lowerCandidate, ref isCommon) != 0 ? 1 : 0)) + (isCommon ? 10 : 0)) + NGramMethod(word, 4, lowerCandidate, NGramOption.Mismatch | NGramOption.Lowering)) + biGramScore) + ((biGramScore < ((word.Length + length) * 1D)) ? -1000 : 0);
+                    rankedWords[i].Weighted = (((((((2 * commonSubSequenceLength) - Math.Abs(word.Length - length)) + GetLeftStringIndex(word, lowerCandidate)) + (GetCommonCharacterPositions(word, lowerCandidate, ref isCommon) != 0 ? 1 : 0)) + (isCommon ? 10 : 0)) + NGramMethod(word, 4, lowerCandidate, NGramOption.Mismatch | NGramOption.Lowering)) + biGramScore) + ((biGramScore < (word.Length + length)) ? -1000 : 0);
                 }
             }
 
@@ -1679,7 +1679,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 return true;
             }
 
-            bool startWithUpper = (formattedString.Length > 1) ? char.IsUpper(formattedString[0]) : false;
+            bool startWithUpper = formattedString.Length > 1 && char.IsUpper(formattedString[0]);
             bool isAllCaps = startWithUpper;
             if (isAllCaps)
             {

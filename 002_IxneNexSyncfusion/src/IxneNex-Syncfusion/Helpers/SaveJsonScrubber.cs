@@ -104,9 +104,9 @@ public static class SaveJsonScrubber
     private static string NormalizeRange(string raw)
     {
         // Remove any whitespace around ':' so each "A1 : B2" becomes one "A1:B2" segment.
-        string wordified = Regex.Replace(raw, @"\s*:\s*", ":");
+        string colonJoined = Regex.Replace(raw, @"\s*:\s*", ":");
         // Collapse remaining whitespace runs to single spaces.
-        string squeezed = Regex.Replace(wordified, @"\s+", " ").Trim();
+        string squeezed = Regex.Replace(colonJoined, @"\s+", " ").Trim();
         if (squeezed.Length == 0) return squeezed;
         // A single segment is already minimal.
         if (squeezed.IndexOf(' ') < 0) return squeezed;
