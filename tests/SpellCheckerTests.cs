@@ -53,13 +53,16 @@ public class SpellCheckerTests : IDisposable
     private bool IsMisspelt(string word) => (bool)Suggest(word)["HasSpellingError"]!;
 
     [Fact]
-    public void InitializeDictionaries_and_the_dictionary_reject_bad_arguments()
+    public void InitializeDictionaries_and_the_dictionary_reject_bad_arguments_and_load_on_first_use()
     {
         var list = new List<DictionaryData> { new DictionaryData(language, "a.dic", "a.aff") };
         Assert.Throws<InvalidOperationException>(() => SpellChecker.InitializeDictionaries(list, customDic, 0));
         Assert.Throws<InvalidOperationException>(() => SpellChecker.InitializeDictionaries(new List<DictionaryData>(), customDic, 1));
         Assert.Throws<FileNotFoundException>(() => SpellChecker.InitializeDictionaries(list, Path.Combine(folder, "missing.dic"), 1));
         Assert.Throws<ArgumentException>(() => new SpellCheckDictionary(null!));
+
+        File.AppendAllText(Path.Combine(folder, "test.dic"), "   \nzebra\n"); // a line of spaces is skipped
+        Assert.False(IsMisspelt("zebra"));
     }
 
     [Fact]
@@ -110,6 +113,16 @@ public class SpellCheckerTests : IDisposable
         Assert.True((bool)Check(new SpellCheckOptions { Text = "quokka", UserName = "bob" })["HasSpellingError"]!);
         Assert.True(IsMisspelt("quokka"));
         Assert.Empty(File.ReadAllText(customDic));
+
+        // A user dictionary that cannot be read is not saved over: the add fails and the next one keeps its words
+        string carol = Path.Combine(usersFolder, "carol.dict");
+        File.WriteAllText(carol, "wombat\n");
+        using (new FileStream(carol, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Throws<IOException>(() => Check(new SpellCheckOptions { Text = "numbat", AddWord = true, UserName = "carol" }));
+        }
+        Check(new SpellCheckOptions { Text = "bilby", AddWord = true, UserName = "carol" });
+        Assert.Equal(new[] { "wombat", "bilby" }, File.ReadAllLines(carol));
     }
 
     [Fact]
@@ -142,6 +155,9 @@ public class SpellCheckerTests : IDisposable
         Assert.True(IsMisspelt("dos"));    // do has no S flag
         Assert.True(IsMisspelt("uncat"));  // cat has no U flag
         Assert.True(IsMisspelt("texts"));  // text has no flags
+        Assert.True(IsMisspelt("scissor"));  // NEEDAFFIX
+        Assert.True((bool)Check(new SpellCheckOptions { Text = "scissor", UserName = "alice" })["HasSpellingError"]!);
+        Assert.False(IsMisspelt("scissors"));
     }
 
     [Fact]
@@ -154,5 +170,7 @@ public class SpellCheckerTests : IDisposable
         Assert.Contains("this is", Suggestions(Suggest("thisis")));     // two words
         Assert.Contains("telephone", Suggestions(Suggest("telphne")));  // n-gram: root word
         Assert.Contains("cats", Suggestions(Suggest("kaats")));         // n-gram: suffixed form
+        Assert.Contains("unlocks", Suggestions(Suggest("unnlokcs")));   // n-gram: prefixed and suffixed form
+        Assert.Contains("cholera", Suggestions(Suggest("rholeca")));    // n-gram: two letters swapped far apart
     }
 }

@@ -248,7 +248,7 @@ namespace Syncfusion.EJ2.SpellChecker
             }
 
             // Check the custom dictionary
-            if (!string.IsNullOrEmpty(CustomDicPath) && internalDictionaryTable.ContainsKey(word))
+            if (!string.IsNullOrEmpty(CustomDicPath) && internalDictionaryTable.TryGetValue(word, out List<List<string>> rules) && rules.Any(rule => !(Flag.RuleTypes.ContainsKey("NEEDAFFIX") && rule.Contains(Flag.RuleTypes["NEEDAFFIX"]))))
             {
                 return true;
             }
@@ -434,7 +434,9 @@ namespace Syncfusion.EJ2.SpellChecker
                     }
                     catch (Exception)
                     {
-                        // Handle file reading errors silently
+                        // Forget the unread dictionary, so that no later add saves over its words
+                        userDictionaries.Remove(userName);
+                        throw;
                     }
                 }
             }
@@ -512,7 +514,7 @@ namespace Syncfusion.EJ2.SpellChecker
         {
             // Remove comment lines from  dictionary
             data = RemoveDictionaryComments(data);
-            string[] lines = data.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Where(s => s.Trim()[0] != '#').ToArray();
+            string[] lines = data.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Where(s => !string.IsNullOrWhiteSpace(s) && s.Trim()[0] != '#').ToArray();
 
             for (int i = 1, ii = lines.Length; i < ii; i++)
             {

@@ -466,7 +466,7 @@ namespace Syncfusion.EJ2.SpellChecker
             string add = entry.Add;
             string remove = entry.Remove != null ? entry.Remove.ToString() : string.Empty;
 
-            if (word.Length > remove.Length && entry.Match != null && entry.Match.IsMatch(word))
+            if (word.Length > remove.Length && (entry.Match == null || entry.Match.IsMatch(word)))
             {
                 if (remove.Length == 0 || word.StartsWith(remove, StringComparison.Ordinal))
                 {
@@ -482,7 +482,7 @@ namespace Syncfusion.EJ2.SpellChecker
             string add = entry.Add;
             string remove = entry.Remove != null ? entry.Remove.ToString() : string.Empty;
 
-            if (word.Length > remove.Length && entry.Match != null && entry.Match.IsMatch(word))
+            if (word.Length > remove.Length && (entry.Match == null || entry.Match.IsMatch(word)))
             {
                 if (remove.Length == 0 || word.Substring(word.Length - remove.Length).Equals(remove, StringComparison.Ordinal))
                 {
@@ -603,7 +603,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 i++;
             }
 
-            isSwap = (((mismatches == 2) && (i == lowerText2.Length)) && (i < text1.Length)) && ((text1[firstMismatch] == lowerText2[secondMismatch]) && (text1[secondMismatch] == lowerText2[firstMismatch]));
+            isSwap = (((mismatches == 2) && (i == lowerText2.Length)) && (i == text1.Length)) && ((text1[firstMismatch] == lowerText2[secondMismatch]) && (text1[secondMismatch] == lowerText2[firstMismatch]));
             return matches;
         }
 
@@ -1571,6 +1571,7 @@ namespace Syncfusion.EJ2.SpellChecker
                                         suggestions[count].Word = prefixed;
                                         suggestions[count].Allow = prefix.Value.Combineable;
                                         suggestions[count].Origin = null;
+                                        count++;
                                     }
                                 }
                             }
@@ -1802,7 +1803,7 @@ namespace Syncfusion.EJ2.SpellChecker
                 }
             }
 
-            List<List<string>> spellDescription = this.FindRuleFromDictionary(word);
+            List<List<string>> spellDescription = this.FindRuleFromDictionary(word).Where(rule => !(currentSpellDictionary.Flag.RuleTypes.ContainsKey("NEEDAFFIX") && rule.Contains(currentSpellDictionary.Flag.RuleTypes["NEEDAFFIX"]))).ToList();
             if (spellDescription.Count != 0)
             {
                 List<string> rule = spellDescription[0];
