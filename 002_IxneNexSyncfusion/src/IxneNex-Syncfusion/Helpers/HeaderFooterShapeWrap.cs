@@ -57,7 +57,7 @@ public static class HeaderFooterShapeWrap
 
     private static bool ReservesSpace(TextWrappingStyle style) => style is
         TextWrappingStyle.Square  or TextWrappingStyle.Tight   or
-        TextWrappingStyle.TopAndBottom or TextWrappingStyle.Behind;
+        TextWrappingStyle.TopAndBottom or TextWrappingStyle.Through;
 
     /// <summary>
     /// Enumerates <paramref name="entity"/> and everything nested below it, including

@@ -253,9 +253,9 @@ public static class SpreadsheetMergeMethods
 
         foreach (IWorksheet toDelete in toRemove)
         {
-            StripBrokenFormulas(workbook, logger);
             toDelete.Remove();
         }
+        StripBrokenFormulas(workbook, logger);
     }
 
     private static void FreezeFormulasReferencingExcludedSheets(
